@@ -1,0 +1,10 @@
+namespace Evsalix.RaynetKonektor.Models.Cenik
+{
+    public enum TypCeniku
+    {
+        Standart,
+        Naklad,
+        BezPlatnosti,
+        HlavickovaPlatnot
+    }
+}

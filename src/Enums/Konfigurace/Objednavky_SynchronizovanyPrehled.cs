@@ -1,0 +1,8 @@
+namespace Evsalix.RaynetKonektor.Models.Konfigurace
+{
+    public enum Objednavky_SynchronizovanyPrehled
+    {
+        DosleObjednavky,
+        ExpedicniPrikazy,
+    }
+}

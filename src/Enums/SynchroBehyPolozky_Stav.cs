@@ -1,0 +1,8 @@
+namespace Evsalix.RaynetKonektor.Models
+{
+    public enum SynchronizaceBehyPolozky_Stav
+    {
+        Uspesna,
+        Neuspesna,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Evsalix.RaynetKonektor.Models
+{
+    public enum SynchronizaceBehyPolozky_Typ
+    {
+        I,
+        U,
+        D
+    }
+}

@@ -1,0 +1,9 @@
+namespace Evsalix.RaynetKonektor.Models
+{
+    public enum SynchronizaceBehy_Stav
+    {
+        Uspesna,
+        Neuspesna,
+        Probiha,
+    }
+}

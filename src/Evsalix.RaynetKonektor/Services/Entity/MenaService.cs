@@ -1,0 +1,76 @@
+using Evsalix.RaynetKonektor.Models.Cenik;
+using Evsalix.RaynetKonektor.Models.Cenik.Raynet;
+using Evsalix.RaynetKonektor.Models.Mena;
+using Evsalix.RaynetKonektor.Models.Raynet;
+using Evsalix.RaynetKonektor.Services.Sql;
+
+namespace Evsalix.RaynetKonektor.Services.Entity;
+
+public class MenaService
+{
+    private readonly ILogger<MenaService> _logger;
+    private readonly SqlMenaService _sql;
+    private readonly HttpVolaniCenikService _httpVolani;
+
+    private const string _popis = "Měna";
+    private const ApiEntitaRaynet _apiEntitaRaynet = ApiEntitaRaynet.currency;
+
+    public MenaService(
+        ILogger<MenaService> logger,
+        SqlMenaService sql,
+        HttpVolaniCenikService httpVolani)
+    {
+        _logger = logger;
+        _sql = sql;
+        _httpVolani = httpVolani;
+    }
+
+    public async Task<MenaBase> ZalozMenuRaynetAsync(string mena, CancellationToken ct)
+    {
+        MenaDB? menaNaRaynet = await _sql.NactiMenuAsync(mena, ct);
+        if (menaNaRaynet == null)
+        {
+            throw new Exception("Měna v HeIn nenalezena: " + mena);
+        }
+
+        var menaNew = new
+        {
+            code = mena,
+            symbol = mena,
+            name = menaNaRaynet.Nazev
+        };
+
+        int currencyId = await _httpVolani.ApiZalozV2Async(_popis, ApiEntitaRaynet.currency, JsonContent.Create(menaNew), ct);
+
+        await _sql.UpdateRaynetIdAsync(currencyId, mena, ct);
+
+        return new MenaBase()
+        {
+            KodMeny = mena,
+            RaynetCurrencyId = currencyId
+        };
+    }
+
+    public async Task<List<RaynetCurrency>> NactiMenyRaynetAsync(CancellationToken ct)
+    {
+        List<RaynetCurrency> currencies = await _httpVolani.ApiStahniAsync<RaynetCurrency>(_popis, ApiEntitaRaynet.currency, new List<KeyValuePair<string, string>>(), ct);
+        return currencies;
+    }
+
+    public async Task<List<MenaBase>> NactiMenyAsync(CancellationToken ct)
+    {
+        List<MenaBase> currencies = await _sql.NactiMenyAsync(ct);
+        return currencies;
+    }
+
+    public async Task<string?> NactiHlavniMenuAsync(CancellationToken ct)
+    {
+        string? menaId = await _sql.NactiHlavniMenuAsync(ct);
+        return menaId;
+    }
+
+    public async Task UpdateRaynetIdAsync(int currencyId, string mena, CancellationToken ct)
+    {
+        await _sql.UpdateRaynetIdAsync(currencyId, mena, ct);
+    }
+}
