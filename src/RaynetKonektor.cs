@@ -81,6 +81,8 @@ namespace Evsalix.RaynetKonektor
             builder.Services.AddScoped<Services.Sql.SqlCenikService>();
             builder.Services.AddScoped<Services.Sql.SqlMenaService>();
             builder.Services.AddScoped<Services.Sql.SqlDokumentService>();
+            builder.Services.AddScoped<Services.Sql.SqlBaseService>();
+            builder.Services.AddScoped<Cron.HangfireService>();
 
             builder.Services.AddScoped<Services.WebhookService>();
             builder.Services.AddScoped<Services.Entity.OrganizaceService>();

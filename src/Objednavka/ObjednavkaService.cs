@@ -210,7 +210,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
                 try
                 {
                     if (item.Link != null)
-                        await _dokumentService.UlozDokumentDoDBAsync(item.LinkName ?? "", item.Link, (int)NazevDokumentu.OBJEDNAVKA, null,
+                        await _dokumentService.UlozDokumentDoDBAsync(item.LinkName ?? "", item.Link, 0, null,
                             _identVazby, idAktivity, item.Id, ct);
                     else if (item.File != null)
                         await _dokumentService.StahniAUlozDokumentKlasikAsync(item.File.Id, item.Id, _identVazby, idAktivity, ct);

@@ -106,7 +106,7 @@ public class SpravceFrontyService
         try
         {
             _logger.LogDebug("Správce fronty - Zpracovávám entitu: {Entita}, {SmerSynchronizace}", zaznamFronty.Entita, zaznamFronty.SmerSynchronizace);
-            if (zaznamFronty.SmerSynchronizace == SmerSynchronizace.Zapsat)
+            if (zaznamFronty.SmerSynchronizace == SmerSynchronizace.Helios_Raynet)
             {
                 switch (zaznamFronty.Entita)
                 {
@@ -139,7 +139,7 @@ public class SpravceFrontyService
                         throw new NotSupportedException($"{zaznamFronty.Entita} - Neznámá entita.");
                 }
             }
-            else if (zaznamFronty.SmerSynchronizace == SmerSynchronizace.Stahnout)
+            else if (zaznamFronty.SmerSynchronizace == SmerSynchronizace.Raynet_Helios)
             {
                 switch (zaznamFronty.Entita)
                 {

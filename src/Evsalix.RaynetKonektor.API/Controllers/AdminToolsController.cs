@@ -18,52 +18,12 @@ namespace Evsalix.RaynetKonektor.API.Controllers
     public class AdminToolsController : ControllerBase
     {
         private readonly HangfireService _hangfireService;
-        private readonly SystemovaStrankaService _systemovaStrankaService;
-        private readonly UzivatelskaStrankaService _uzivatelskaStrankaService;
         private readonly IOptions<GlobalSettings> _optionsG;
 
-        public AdminToolsController(HangfireService hangfireService, SystemovaStrankaService systemovaStrankaService,
-            UzivatelskaStrankaService uzivatelskaStrankaService, IOptions<GlobalSettings> optionsG)
+        public AdminToolsController(HangfireService hangfireService, IOptions<GlobalSettings> optionsG)
         {
             _hangfireService = hangfireService;
-            _systemovaStrankaService = systemovaStrankaService;
-            _uzivatelskaStrankaService = uzivatelskaStrankaService;
             _optionsG = optionsG;
-        }
-
-        /// <summary>
-        /// Stránka s nastavením konektoru - <strong>systémová</strong> - tj. s Id (rozuměj: Nemá IdInstanceKonektoru).
-        /// </summary>
-        [HttpGet("{id}")]
-        public ActionResult SystemovaStranka(int id)
-        {
-            if (id <= 0)
-                throw new Exception("Nedodáno platné id.");
-            var strankaHTML = _systemovaStrankaService.Nacti(id);
-            return new ContentResult()
-            {
-                Content = strankaHTML,
-                ContentType = "text/html",
-                StatusCode = (int)HttpStatusCode.OK
-            };
-        }
-
-        /// <summary>
-        /// Stránka s nastavením konektoru - <strong>uživatelská</strong> - tj. s IdInstanceKonektoru (rozuměj: Nemá Id).
-        /// </summary>
-        /// <exception cref="Exception"></exception>
-        [HttpGet("{IdInstanceKonektoru}")]
-        public ActionResult UzivatelskaStranka(int IdInstanceKonektoru)
-        {
-            if (IdInstanceKonektoru <= 0)
-                throw new Exception("Nedodáno platné IdInstanceKonektoru.");
-            var strankaHTML = _uzivatelskaStrankaService.Nacti(IdInstanceKonektoru);
-            return new ContentResult()
-            {
-                Content = strankaHTML,
-                ContentType = "text/html",
-                StatusCode = (int)HttpStatusCode.OK
-            };
         }
 
         /// <summary>

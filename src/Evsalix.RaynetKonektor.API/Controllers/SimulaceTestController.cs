@@ -1,18 +1,17 @@
-using Evsalix.RaynetKonektor.Cron;
 using Evsalix.RaynetKonektor.Models;
-using Evsalix.RaynetKonektor.Models.Exceptions;
-using Evsalix.RaynetKonektor.Models.RequestModels;
-using Evsalix.RaynetKonektor.Services.API;
-using Evsalix.RaynetKonektor.Services.Hangfire;
-using Evsalix.RaynetKonektor.Services.Mail;
+using Evsalix.RaynetKonektor.Models.Fronta;
+using Evsalix.RaynetKonektor.Models.Raynet;
+using Evsalix.RaynetKonektor.Models.Uzivatele.Raynet;
+using Evsalix.RaynetKonektor.Services.Entity;
+using Evsalix.RaynetKonektor.Services.HttpVolani;
 using Evsalix.RaynetKonektor.Services.Sql;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using System;
-using System.Net.Mail;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
+using static Evsalix.RaynetKonektor.Staticke.PomFunk;
 
 namespace Evsalix.RaynetKonektor.API.Controllers
 {
@@ -24,117 +23,97 @@ namespace Evsalix.RaynetKonektor.API.Controllers
     [Route("api/[controller]/[action]")]
     public class SimulaceTestController : ControllerBase
     {
-        private readonly KmenoveKartyService _kmenoveKartyService;
+        private readonly KmenovaKartaService _kmenoveKartyService;
         private readonly OrganizaceService _organizaceService;
-        private readonly KontaktniOsobyService _kontaktniOsobyService;
-        private readonly CenikyService _cenikyService;
-        private readonly ObjednavkyService _objednavkyService;
-        private readonly DokumentyService _dokumentyService;
+        private readonly KontaktniOsobaService _kontaktniOsobyService;
+        private readonly CenikService _cenikyService;
+        private readonly ObjednavkaService _objednavkyService;
         private readonly SqlBaseService _sql;
-        private readonly HangfireService _hfS;
-        private readonly ApiService _apiService;
-        private readonly MailService _mailService;
+        private readonly HttpVolaniBaseService _apiService;
 
-        public SimulaceTestController(KmenoveKartyService kmenoveKartyService, OrganizaceService organizaceService,
-            KontaktniOsobyService kontaktniOsobyService, CenikyService cenikyService, ObjednavkyService objednavkyService, DokumentyService dokumentyService,
-            SqlBaseService sql, HangfireService hfS, ApiService apiService, MailService mailService)
+        public SimulaceTestController(KmenovaKartaService kmenoveKartyService, OrganizaceService organizaceService,
+            KontaktniOsobaService kontaktniOsobyService, CenikService cenikyService, ObjednavkaService objednavkyService,
+            SqlBaseService sql, HttpVolaniBaseService apiService)
         {
             _kmenoveKartyService = kmenoveKartyService;
             _organizaceService = organizaceService;
             _kontaktniOsobyService = kontaktniOsobyService;
             _cenikyService = cenikyService;
             _objednavkyService = objednavkyService;
-            _dokumentyService = dokumentyService;
             _sql = sql;
-            _hfS = hfS;
             _apiService = apiService;
-            _mailService = mailService;
         }
 
         [HttpGet]
         public async Task SpustitOrgGET(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _organizaceService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _organizaceService.OdesliDoRaynetu(true, OznaceniServis(), default) : _organizaceService.StahniZRaynetu(true, OznaceniServis(), new ParametryFronty(), default));
         }
 
         [HttpPost]
         public async Task SpustitOrgPOST(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _organizaceService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _organizaceService.OdesliDoRaynetu(true, OznaceniServis(), default) : _organizaceService.StahniZRaynetu(true, OznaceniServis(), new ParametryFronty(), default));
         }
 
         [HttpGet]
         public async Task SpustitKontOsGET(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _kontaktniOsobyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _kontaktniOsobyService.OdesliDoRaynetu(true, OznaceniServis(), default) : _kontaktniOsobyService.StahniZRaynetu(true, OznaceniServis(), new ParametryFronty().PouzeNesparovane, default));
         }
 
         [HttpPost]
         public async Task SpustitKontOsPOST(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _kontaktniOsobyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _kontaktniOsobyService.OdesliDoRaynetu(true, OznaceniServis(), default) : _kontaktniOsobyService.StahniZRaynetu(true, OznaceniServis(), new ParametryFronty().PouzeNesparovane, default));
         }
 
         [HttpGet]
         public async Task SpustitObGET(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _objednavkyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _objednavkyService.OdesliDoRaynetu(true, OznaceniServis(), default) : throw new NotSupportedException($"{Entita.Objednavka_DosleObj} - Neznámá entita."));
         }
 
         [HttpPost]
         public async Task SpustitObPOST(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _objednavkyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _objednavkyService.OdesliDoRaynetu(true, OznaceniServis(), default) : throw new NotSupportedException($"{Entita.Objednavka_DosleObj} - Neznámá entita."));
         }
 
         [HttpGet]
         public async Task SpustitKKGET(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _kmenoveKartyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _kmenoveKartyService.OdesliDoRaynetu(true, OznaceniServis(), default) : throw new NotSupportedException($"{Entita.KmenovaKarta} - Neznámá entita."));
         }
 
         [HttpPost]
         public async Task SpustitKKPOST(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _kmenoveKartyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _kmenoveKartyService.OdesliDoRaynetu(true, OznaceniServis(), default) : throw new NotSupportedException($"{Entita.KmenovaKarta} - Neznámá entita."));
         }
 
         [HttpGet]
         public async Task SpustitCenikyGET(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _cenikyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _cenikyService.OdesliDoRaynetu(true, OznaceniServis(), default) : throw new NotSupportedException($"{Entita.Cenik} - Neznámá entita."));
         }
 
         [HttpPost]
         public async Task SpustitCenikyPOST(string enumSmer)
         {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _cenikyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
+            SmerSynchronizace smer = (SmerSynchronizace)Enum.Parse(typeof(SmerSynchronizace), enumSmer);
+            await (smer == SmerSynchronizace.Helios_Raynet ? _cenikyService.OdesliDoRaynetu(true, OznaceniServis(), default) : throw new NotSupportedException($"{Entita.Cenik} - Neznámá entita."));
         }
 
-
-        [HttpGet]
-        public async Task SpustitDokumentyGET(string enumSmer)
-        {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _dokumentyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
-        }
-
-        [HttpPost]
-        public async Task SpustitDokumentyPOST(string enumSmer)
-        {
-            Smer smer = (Smer)Enum.Parse(typeof(Smer), enumSmer);
-            await _dokumentyService.SpustitAsync(smer, TypSynchronizace.Vsechny, false, default);
-        }
 
         [HttpGet]
         public async Task TestdbGET()
@@ -149,63 +128,27 @@ namespace Evsalix.RaynetKonektor.API.Controllers
         }
 
         [HttpGet]
-        public void RollBackSynchronizaceObjednavekGET()
+        public async Task TestRaynetuGET()
         {
-            _hfS.R_SO_Roll();
+            await _apiService.ApiStahniAsync<UzivateleRay>("Uživatelé", ApiEntitaRaynet.userAccount, new(), default);
         }
 
         [HttpPost]
-        public void RollBackSynchronizaceObjednavekPOST()
+        public async Task TestRaynetuPOST()
         {
-            _hfS.R_SO_Roll();
+            await _apiService.ApiStahniAsync<UzivateleRay>("Uživatelé", ApiEntitaRaynet.userAccount, new(), default);
         }
 
         [HttpGet]
-        public void TestRaynetuGET()
+        public async Task Test_GetPriceLists_GET()
         {
-            _apiService.Test_Ziskej_Usera_GET(default);
+            await _apiService.ApiStahniAsync<object>("Ceníky", ApiEntitaRaynet.priceList, new(), default);
         }
 
         [HttpPost]
-        public void TestRaynetuPOST()
+        public async Task Test_GetPriceLists_POST()
         {
-            _apiService.Test_Ziskej_Usera_GET(default);
-        }
-
-        [HttpGet]
-        public void Test_GetBankAccounts_GET()
-        {
-            _apiService.GetBankAccounts(default);
-        }
-
-        [HttpPost]
-        public void Test_GetBankAccounts_POST()
-        {
-            _apiService.GetBankAccounts(default);
-        }
-
-        [HttpGet]
-        public void Test_GetPriceLists_GET()
-        {
-            _apiService.GetPriceLists(default);
-        }
-
-        [HttpPost]
-        public void Test_GetPriceLists_POST()
-        {
-            _apiService.GetPriceLists(default);
-        }
-
-        [HttpPost]
-        public void TestOdesilacihoMailuPOST()
-        {
-            _mailService.OdeslatMail("Testovací mail", "Testovací obsah maila", MailPriority.Normal);
-        }
-
-        [HttpGet]
-        public void TestOdesilacihoMailuGET()
-        {
-            _mailService.OdeslatMail("Testovací mail", "Testovací obsah maila", MailPriority.Normal);
+            await _apiService.ApiStahniAsync<object>("Ceníky", ApiEntitaRaynet.priceList, new(), default);
         }
     }
 }

@@ -6,7 +6,7 @@ using Evsalix.RaynetKonektor.Models.Settings;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using MapovaniUzivAtributuService;
+using static Evsalix.RaynetKonektor.Services.MapovaniUzivAtributuService;
 
 namespace Evsalix.RaynetKonektor.Services.Sql;
 

@@ -1,5 +1,3 @@
-using Evsalix.RaynetKonektor.Services.AnabazeService;
-
 namespace Evsalix.RaynetKonektor.Models.Cenik
 {
     public class CenikBase : ZaznamBase

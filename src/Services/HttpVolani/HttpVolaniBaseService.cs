@@ -491,13 +491,13 @@ namespace Evsalix.RaynetKonektor.Services.HttpVolani
             MultipartFormDataContent content,
             CancellationToken ct)
         {
-            RaynetFileUploadResponse uploadDat = await VytvorDokumentAsync(popis, content, ct);
+            RaynetAttachment_File uploadDat = await VytvorDokumentAsync(popis, content, ct);
 
             int idDokumentu = await PridejPrilohuAsync(popis, apiEntitaRay, rayId, JsonContent.Create(uploadDat), ct);
             return idDokumentu;
         }
 
-        private async Task<RaynetFileUploadResponse> VytvorDokumentAsync(string popis, MultipartFormDataContent content, CancellationToken ct)
+        private async Task<RaynetAttachment_File> VytvorDokumentAsync(string popis, MultipartFormDataContent content, CancellationToken ct)
         {
             string popisApi = "vytváření dokumentu";
             string specUrl = "fileUpload";
@@ -513,8 +513,8 @@ namespace Evsalix.RaynetKonektor.Services.HttpVolani
 
             string jsonOdpoved = await response.Content.ReadAsStringAsync(ct);
 
-            RaynetFileUploadResponse odpoved =
-                JsonSerializer.Deserialize<RaynetFileUploadResponse>(jsonOdpoved)
+            RaynetAttachment_File odpoved =
+                JsonSerializer.Deserialize<RaynetAttachment_File>(jsonOdpoved)
                 ?? throw new Exception($"API - {popis} - {popisApi} - Nedeserializovatelná odpověď: {jsonOdpoved}");
 
             return odpoved;

@@ -1,8 +1,9 @@
 using Dapper;
 using Evsalix.RaynetKonektor.Models;
+using Evsalix.RaynetKonektor.Models.Cenik;
 using Evsalix.RaynetKonektor.Models.KmenovaKarta;
 using Evsalix.RaynetKonektor.Models.Settings;
-using MapovaniUzivAtributuService;
+using static Evsalix.RaynetKonektor.Services.MapovaniUzivAtributuService;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -121,21 +122,21 @@ SELECT DISTINCT
     Obrazek = kz.Obrazek,
     CenaStandart = (SELECT TOP 1 nc.CenaKC
         FROM TabCisNC cnc
-        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)Ceniky.DruhCeniku.cenik})
+        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)TypCeniku.Standart})
         INNER JOIN TabNC nc ON (nc.IDKmenZbozi = kz.ID AND nc.IDZboSklad IS NULL AND nc.CenovaUroven = cnc.CenovaUroven AND @DnesniPulnoc BETWEEN ISNULL(nc.DatumOd, @DnesniPulnoc) AND ISNULL(nc.DatumDo, @DnesniPulnoc)) 
-        WHERE k.Ceniky_TypSynchronizace = {(int)KonfiguraceCelkova.TypSynchronizace.vsechny_ceny}),
+        WHERE k.Ceniky_TypSynchronizace = {(int)TypSynchronizace.Helios_Raynet}),
     CenaNaklad = (SELECT TOP 1 nc.CenaKC
         FROM TabCisNC cnc
-        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)Ceniky.DruhCeniku.naklad})
+        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)TypCeniku.Naklad})
         INNER JOIN TabNC nc ON (nc.IDKmenZbozi = kz.ID AND nc.IDZboSklad IS NULL AND nc.CenovaUroven = cnc.CenovaUroven AND @DnesniPulnoc BETWEEN ISNULL(nc.DatumOd, @DnesniPulnoc) AND ISNULL(nc.DatumDo, @DnesniPulnoc)) 
-        WHERE k.Ceniky_TypSynchronizace = {(int)KonfiguraceCelkova.TypSynchronizace.vsechny_ceny})
+        WHERE k.Ceniky_TypSynchronizace = {(int)TypSynchronizace.Helios_Raynet})
 FROM TabKmenZbozi kz                     
-INNER JOIN TabKmenZbozi_EXT kze ON (kze.ID = kz.ID AND kze._RaynetSynchronizace = {Nazvy.ANO})
+INNER JOIN TabKmenZbozi_EXT kze ON (kze.ID = kz.ID AND kze._RaynetSynchronizace = 1)
 INNER JOIN GTabRaynetKonektor_Konfigurace k ON (1 = 1)
 INNER JOIN TabSkupinyZbozi sz ON sz.SkupZbo = kz.SkupZbo
-LEFT JOIN TabSkupinyZbozi_EXT sze ON (sze.ID = sz.ID AND k.KmenoveKarty_SynchSkupinyZbozi = {Nazvy.ANO})
-LEFT JOIN TabSortiment_EXT se ON (se.ID = kz.IdSortiment AND k.KmenoveKarty_SynchSortiment = {Nazvy.ANO})
-WHERE kz.JeNovaVetaEditor = {Nazvy.NE} ";
+LEFT JOIN TabSkupinyZbozi_EXT sze ON (sze.ID = sz.ID AND k.KmenoveKarty_SynchSkupinyZbozi = 1)
+LEFT JOIN TabSortiment_EXT se ON (se.ID = kz.IdSortiment AND k.KmenoveKarty_SynchSortiment = 1)
+WHERE kz.JeNovaVetaEditor = 0 ";
         // where klauzule pro "zájmové" atributy (obsahuje různé napojení na uživatelské atributy)
 
         var pcZajmoveSloupce = VytvorWhereProZajmoveAtributyLogu(_hlavniTabulka, _lAtributyStandart, mapovani);
@@ -201,9 +202,9 @@ DECLARE @Dnes DATE = CONVERT(DATE,GETDATE()),
 
 IF EXISTS(SELECT *
 		FROM GTabRaynetKonektor_SynchronizaceBehy
-		WHERE Smer = {(int)Smer.doRaynet} AND
+		WHERE Smer = {(int)SmerSynchronizace.Helios_Raynet} AND
               Entita = {(int)Entita.KmenovaKarta} AND
-              Stav = {(int)Stav.ok} AND
+              Stav = {(int)SynchronizaceBehy_Stav.Uspesna} AND
               @Dnes = CONVERT(DATE,DatSpusteni) )
 	SET @DnesJizAktualizovano = 1
 
@@ -213,18 +214,18 @@ BEGIN
     INSERT @TabIdKZ(IdKZ, DatACasPoslZmeny)
     SELECT DISTINCT nc.IDKmenZbozi, GETDATE()
     FROM GTabRaynetKonektor_Konfigurace k
-    INNER JOIN TabCisNC_EXT cnce ON cnce._RaynetDruhCeniku IN({(int)Ceniky.DruhCeniku.cenik},{(int)Ceniky.DruhCeniku.naklad})
+    INNER JOIN TabCisNC_EXT cnce ON cnce._RaynetDruhCeniku IN({(int)TypCeniku.Standart},{(int)TypCeniku.Naklad})
     INNER JOIN TabCisNC cnc ON cnc.ID = cncE.ID
     INNER JOIN TabNC nc ON (nc.IDZboSklad IS NULL AND nc.CenovaUroven = cnc.CenovaUroven 
 						    AND (@Dnes = CONVERT(DATE,nc.DatumOd) OR @Vcera = CONVERT(DATE,nc.DatumDo)))
-    WHERE k.Ceniky_TypSynchronizace = {(int)KonfiguraceCelkova.TypSynchronizace.vsechny_ceny}
+    WHERE k.Ceniky_TypSynchronizace = {(int)TypSynchronizace.Helios_Raynet}
         -- a ještě dnes nebyla synchronizovaná...	
 	    AND NOT EXISTS(SELECT *
 		    FROM GTabRaynetKonektor_SynchronizaceBehyPolozky
 		    WHERE IdZaznamu = nc.IDKmenZbozi AND
-                  Smer = {(int)Smer.doRaynet} AND
+                  Smer = {(int)SmerSynchronizace.Helios_Raynet} AND
                   Entita = {(int)Entita.KmenovaKarta} AND 
-                  Stav = {(int)Stav.ok} AND
+                  Stav = {(int)SynchronizaceBehyPolozky_Stav.Uspesna} AND
                   @Dnes = CONVERT(DATE,DatZpracovani))                		   
 END
 /* CENNÍKY */
@@ -250,7 +251,7 @@ DELETE  t
 FROM @TabIdKZ t
 OUTER APPLY (SELECT DatZpracovani = MAX(sbp.DatZpracovani)
              FROM GTabRaynetKonektor_SynchronizaceBehyPolozky sbp
-            WHERE sbp.IdZaznamu = t.IdKZ AND sbp.Entita = {(int)Entita.KmenovaKarta} AND sbp.Stav = {(int)Stav.ok} AND sbp.Smer = {(int)Smer.doRaynet}
+            WHERE sbp.IdZaznamu = t.IdKZ AND sbp.Entita = {(int)Entita.KmenovaKarta} AND sbp.Stav = {(int)SynchronizaceBehyPolozky_Stav.Uspesna} AND sbp.Smer = {(int)SmerSynchronizace.Helios_Raynet}
 ) x
 WHERE ISNULL(x.DatZpracovani, DATEADD(day,-1,t.DatACasPoslZmeny))  >= t.DatACasPoslZmeny
 
@@ -296,23 +297,23 @@ SELECT DISTINCT
     Obrazek = kz.Obrazek,
     CenaStandart = (SELECT TOP 1 nc.CenaKC
         FROM TabCisNC cnc
-        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)Ceniky.DruhCeniku.cenik})
+        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)TypCeniku.Standart})
         INNER JOIN TabNC nc ON (nc.IDKmenZbozi = kz.ID AND nc.IDZboSklad IS NULL AND nc.CenovaUroven = cnc.CenovaUroven AND @DnesniPulnoc BETWEEN ISNULL(nc.DatumOd, @DnesniPulnoc) AND ISNULL(nc.DatumDo, @DnesniPulnoc)) 
-        WHERE k.Ceniky_TypSynchronizace = {(int)KonfiguraceCelkova.TypSynchronizace.vsechny_ceny}),
+        WHERE k.Ceniky_TypSynchronizace = {(int)TypSynchronizace.Helios_Raynet}),
     CenaNaklad = (SELECT TOP 1 nc.CenaKC
         FROM TabCisNC cnc
-        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)Ceniky.DruhCeniku.naklad})
+        INNER JOIN TabCisNC_EXT cnce ON (cnce.ID = cnc.ID AND cnce._RaynetDruhCeniku = {(int)TypCeniku.Naklad})
         INNER JOIN TabNC nc ON (nc.IDKmenZbozi = kz.ID AND nc.IDZboSklad IS NULL AND nc.CenovaUroven = cnc.CenovaUroven AND @DnesniPulnoc BETWEEN ISNULL(nc.DatumOd, @DnesniPulnoc) AND ISNULL(nc.DatumDo, @DnesniPulnoc)) 
-        WHERE k.Ceniky_TypSynchronizace = {(int)KonfiguraceCelkova.TypSynchronizace.vsechny_ceny}),
+        WHERE k.Ceniky_TypSynchronizace = {(int)TypSynchronizace.Helios_Raynet}),
     RaynetAttachmentIdsKeSmazani = (SELECT STRING_AGG(dks.RaynetAttachmentId, N',') FROM @TabDokumentyKeSmazani dks WHERE dks.IdKZ = t.IdKZ) 
 FROM @TabIdKZ t
 LEFT JOIN TabKmenZbozi kz ON (kz.ID = t.IdKZ)
 LEFT JOIN TabKmenZbozi_EXT kze ON (kze.ID = kz.ID)
 LEFT JOIN GTabRaynetKonektor_Konfigurace k ON (1 = 1)
 LEFT JOIN TabSkupinyZbozi sz ON sz.SkupZbo = kz.SkupZbo
-LEFT JOIN TabSkupinyZbozi_EXT sze ON (sze.ID = sz.ID AND k.KmenoveKarty_SynchSkupinyZbozi = {Nazvy.ANO})
-LEFT JOIN TabSortiment_EXT se ON (se.ID = kz.IdSortiment AND k.KmenoveKarty_SynchSortiment = {Nazvy.ANO})
-WHERE kz.ID IS NULL OR (kz.JeNovaVetaEditor = {Nazvy.NE} AND kze._RaynetSynchronizace = {Nazvy.ANO})";
+LEFT JOIN TabSkupinyZbozi_EXT sze ON (sze.ID = sz.ID AND k.KmenoveKarty_SynchSkupinyZbozi = 1)
+LEFT JOIN TabSortiment_EXT se ON (se.ID = kz.IdSortiment AND k.KmenoveKarty_SynchSortiment = 1)
+WHERE kz.ID IS NULL OR (kz.JeNovaVetaEditor = 0 AND kze._RaynetSynchronizace = 1)";
 
 		List<KmenovaKartaDB> lKmenoveKartyZLogu = await NactiZaznamyKeZpracovaniAsync<KmenovaKartaDB>(idProbihajiciBeh, Models.Entita.KmenovaKarta, jeServis, sql101_kmenova_karta, pcZajmoveSloupce, sql102_synch_dokumentu_a_ceniku, _hlavniTabulka, ct);
 		return lKmenoveKartyZLogu;

@@ -1,12 +1,11 @@
 using Dapper;
 using Evsalix.RaynetKonektor.Models;
-using Evsalix.RaynetKonektor.Models.Kontakt;
 using Evsalix.RaynetKonektor.Models.Organizace;
 using Evsalix.RaynetKonektor.Models.Settings;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using MapovaniUzivAtributuService;
+using static Evsalix.RaynetKonektor.Services.MapovaniUzivAtributuService;
 using System.Data;
 
 namespace Evsalix.RaynetKonektor.Services.Sql
@@ -78,7 +77,7 @@ namespace Evsalix.RaynetKonektor.Services.Sql
                                 "        _RaynetState = @_RaynetState,\r\n" +
                                 "        _RaynetRating = @_RaynetRating,\r\n" +
                                 "        _RaynetRole = @_RaynetRole\r\n        " +
-                                $"{organizace.UzivSloupceToUpdateDB(jeSynchronizace: true)}\r\n" +
+                                $"{organizace.UzivSloupceToUpdateDB(CarkuPred: true)}\r\n" +
                                 "    WHERE ID = @IdOrg             \r\n\r\n" +
 
                                 // Vytvori/updatne se zaznam v DIC.

@@ -1,3 +1,5 @@
+using Evsalix.RaynetKonektor.Models.Dokument;
+
 namespace Evsalix.RaynetKonektor.Models.Entity.KmenoveSkupiny
 {
     public class SkupinyZbozi : IZaznamBase
@@ -20,6 +22,8 @@ namespace Evsalix.RaynetKonektor.Models.Entity.KmenoveSkupiny
         public bool JeKombinovany { get; set; }
         public string? Poznamka { get; set; }
         public int Vnoreni { get; set; }
+        public Dictionary<string, object> UzivSloupce { get; set; } = new Dictionary<string, object>();
+        public List<DokumentBase> Dokumenty { get; set; } = new List<DokumentBase>();
         #endregion
     }
 }

@@ -1,7 +1,6 @@
 using Dapper;
 using Evsalix.RaynetKonektor.Models;
 using Evsalix.RaynetKonektor.Models.Settings;
-using Evsalix.RaynetKonektor.ViewModels.Mapovani;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -13,7 +13,7 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using static MapovaniUzivAtributuService;
+using static Evsalix.RaynetKonektor.Services.MapovaniUzivAtributuService;
 
 namespace Evsalix.RaynetKonektor.Services.Sql
 {

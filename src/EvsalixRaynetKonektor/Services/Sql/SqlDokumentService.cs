@@ -1,7 +1,6 @@
 using System.Data;
 using System.Runtime.CompilerServices;
 using Dapper;
-using Evsalix.RaynetKonektor.Models.Faktura;
 using Evsalix.RaynetKonektor.Models.Settings;
 using Evsalix.RaynetKonektor.Services.Sql;
 using Microsoft.Data.SqlClient;

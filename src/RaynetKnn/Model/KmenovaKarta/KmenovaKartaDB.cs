@@ -48,8 +48,8 @@ public class KmenovaKartaDB : KmenovaKartaBase
         
         kartaRaynet.CustomFields = UzivSloupce
             .Select(x => mapovaniService.NajdiRayEkvivalent(
-                helios: x.Key, 
-                heliosHodnota: x.Value))
+                sloupecHelios: x.Key, 
+                hodnotaHelios: x.Value))
             .ToDictionary(x => x.Key, x => x.Value);
         
         return kartaRaynet;

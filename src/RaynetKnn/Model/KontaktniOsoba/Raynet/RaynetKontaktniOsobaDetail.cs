@@ -56,8 +56,8 @@ public class RaynetKontaktniOsobaDetail : RaynetZaznamBase
             string.Join(',', Relationships.Where(x => x.Company?.Id != null).Select(x => x.Company!.Id!.Value));
         kontaktniOsoba.UzivSloupce = CustomFields?
             .Select(x => mapovaniService.NajdiHeInEkvivalent(
-                raynet: x.Key, 
-                raynetHodnota: PrevedJsonElement(x.Value)))
+                sloupecRaynet: x.Key, 
+                hodnotaRaynet: PrevedJsonElement(x.Value)))
             .Where(x => x != null)
             .ToDictionary(x => x!.Value.Key, x => x!.Value.Value) 
                                                        ?? new Dictionary<string, object?>();

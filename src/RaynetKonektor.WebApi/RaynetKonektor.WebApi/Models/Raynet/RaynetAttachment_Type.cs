@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Evsalix.RaynetKonektor.Models.Raynet
 {
     public class RaynetAttachment_Link
@@ -7,9 +9,13 @@ namespace Evsalix.RaynetKonektor.Models.Raynet
     }
     public class RaynetAttachment_File
     {
+        [JsonPropertyName("fileSize")]
         public long FileSize { get; set; }
+        [JsonPropertyName("fileName")]
         public string FileName { get; set; } = string.Empty;
+        [JsonPropertyName("uuid")]
         public string Uuid { get; set; } = string.Empty;
+        [JsonPropertyName("contentType")]
         public string ContentType { get; set; } = string.Empty;
     }
 }

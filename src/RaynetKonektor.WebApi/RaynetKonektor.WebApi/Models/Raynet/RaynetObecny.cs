@@ -53,4 +53,46 @@ namespace Evsalix.RaynetKonektor.Models.Raynet
         [JsonPropertyName("id")]
         public int? Id { get; set; }
     }
+
+    public class RaynetObecnyResponse_b
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+    }
+
+    /// <summary>
+    /// Raynet vrací detail záznamu ve formátu { "success": "true", "data": { ... } }
+    /// </summary>
+    public class RaynetObecnyDetailResponse_s<T>
+    {
+        [JsonPropertyName("success")]
+        public string Success { get; set; } = string.Empty;
+
+        [JsonPropertyName("data")]
+        public T? Data { get; set; }
+    }
+
+    /// <summary>
+    /// Raynet vrací seznam záznamů ve formátu { "success": true, "totalCount": 2, "data": [ ... ] }
+    /// </summary>
+    public class RaynetObecnyDetailResponse_b<T>
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("totalCount")]
+        public int TotalCount { get; set; }
+
+        [JsonPropertyName("data")]
+        public T? Data { get; set; }
+    }
+
+    /// <summary>
+    /// Slouží pro předání ID vlastníka záznamu v Raynetu
+    /// </summary>
+    public class RaynetOwner
+    {
+        [JsonPropertyName("id")]
+        public int? Id { get; set; }
+    }
 }

@@ -14,5 +14,6 @@ namespace Evsalix.RaynetKonektor.Models.Settings
         public bool SpustitPrvniCasovacHned { get; set; }
         public int DobaUchovaniLoguDny { get; set; }
         public int IdUzivKonektoru { get; set; }
+        public int PocetHoduPovoleneDelkaBehu { get; set; }
     }
 }

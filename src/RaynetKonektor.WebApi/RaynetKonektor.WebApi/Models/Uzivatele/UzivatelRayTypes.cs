@@ -13,4 +13,16 @@ namespace Evsalix.RaynetKonektor.Models.Uzivatele.Raynet
         [JsonPropertyName("id")]
         public int Id { get; set; }
     }
+
+    /// <summary>
+    /// Slouží pro načtení uživatelského účtu z API Raynetu.
+    /// </summary>
+    public class UzivateleRay
+    {
+        [JsonPropertyName("username")]
+        public string? Username { get; set; }
+
+        [JsonPropertyName("person")]
+        public PersonRay Person { get; set; } = new PersonRay();
+    }
 }

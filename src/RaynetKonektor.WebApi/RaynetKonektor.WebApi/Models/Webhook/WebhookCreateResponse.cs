@@ -106,4 +106,41 @@ namespace Evsalix.RaynetKonektor.Models.Webhook
         public List<string> EntityFilter { get; set; } = new();
     }
 
+    /// <summary>
+    /// Požadavek na registraci webhooku v Raynetu
+    /// </summary>
+    public sealed class WebhookCreateRequest
+    {
+        public string Url { get; set; } = string.Empty;
+        public string SecretToken { get; set; } = string.Empty;
+        public List<string> Events { get; set; } = new();
+        public List<string> EntityFilter { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Událost webhooku, kterou Raynet posílá na endpoint konektoru
+    /// </summary>
+    public sealed class WebhookEvent
+    {
+        /// <summary>
+        /// Typ události (record.created, record.updated, record.deleted)
+        /// </summary>
+        [JsonPropertyName("type")]
+        public string Type { get; set; } = string.Empty;
+        [JsonPropertyName("data")]
+        public WebhookEventData Data { get; set; } = new();
+        [JsonPropertyName("source")]
+        public WebhookEventSource Source { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Zdroj změny, která událost webhooku vyvolala
+    /// </summary>
+    public sealed class WebhookEventSource
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+        [JsonPropertyName("description")]
+        public string? Description { get; set; }
+    }
 }

@@ -22,7 +22,7 @@ namespace Evsalix.RaynetKonektor.Models.Objednavka.Raynet
         public RaynetObjednavkaDetailCompany Company { get; set; } = new RaynetObjednavkaDetailCompany();
 
         [JsonPropertyName("currency")]
-        public Currency Currency { get; set; } = new Currency();
+        public RaynetObjednavkaDetailCurrency Currency { get; set; } = new RaynetObjednavkaDetailCurrency();
 
         [JsonPropertyName("validFrom")]
         public DateOnly? ValidFrom { get; set; }

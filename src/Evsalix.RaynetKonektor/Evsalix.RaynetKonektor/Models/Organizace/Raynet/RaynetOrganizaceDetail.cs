@@ -1,7 +1,6 @@
 using Evsalix.RaynetKonektor.Controllers;
 using Evsalix.RaynetKonektor.Models.Raynet;
 using Evsalix.RaynetKonektor.Services;
-using Evsalix.RaynetKonektor.Services.PollingQueue;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

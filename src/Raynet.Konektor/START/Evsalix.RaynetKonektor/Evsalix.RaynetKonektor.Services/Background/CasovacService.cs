@@ -174,7 +174,7 @@ namespace Evsalix.RaynetKonektor.Services.Background
                     //
                     new SynchronizovanaEntita()
                     {
-                        Entita = konfPlu.Objednavky.SynchronizovanyPrehled == SynchronizovanyPrehledObjednavky.Exportni ? Models.Entita.ObjednavkaExportni : Models.Entita.Objednavka,
+                        Entita = konfPlu.Objednavky.SynchronizovanyPrehled == Objednavky_SynchronizovanyPrehled.ExpedicniPrikazy ? Models.Entita.Objednavka_ExpPrikazy : Models.Entita.Objednavka_DosleObj,
                         CasovacPlatnyOd = konfPlu.Objednavky.CasovacPlatnyOd,
                         CasovacKazdychHod = konfPlu.Objednavky.CasovacKazdychHod,
                         TypSynchronizace = konfPlu.Objednavky.TypSynchronizace,
