@@ -15,6 +15,36 @@ namespace Evsalix.RaynetKonektor.Models.Cenik.Raynet
     }
 
     /// <summary>
+    /// Ceník v Raynetu (seznam ceníků i detail; detail vrací prvních 1000 položek)
+    /// </summary>
+    public class RaynetCenik
+    {
+        [JsonPropertyName("id")]
+        public int Id { get; set; }
+
+        [JsonPropertyName("items")]
+        public List<RaynetCenikPolozka> Items { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Položka ceníku v Raynetu
+    /// </summary>
+    public class RaynetCenikPolozka
+    {
+        [JsonPropertyName("id")]
+        public int Id { get; set; }
+
+        [JsonPropertyName("product")]
+        public RaynetCenikPolozkaProdukt Product { get; set; } = new();
+    }
+
+    public class RaynetCenikPolozkaProdukt
+    {
+        [JsonPropertyName("id")]
+        public int Id { get; set; }
+    }
+
+    /// <summary>
     /// Odpověď Raynetu na hromadné odeslání položek ceníku (itemBulkUpsert)
     /// </summary>
     public class RaynetChunkResponse
