@@ -219,7 +219,7 @@ public class KmenovaKartaService
 
         foreach (var item in skupinyZbozi)
         {
-            var content = JsonContent.Create(new { name = item.SkupZbo + " " + item.Nazev });
+            var content = JsonContent.Create(new { code01 = item.SkupZbo + " " + item.Nazev });
             int id = await _httpVolani.ApiZalozV2Async("Skupina zboží", Models.Raynet.ApiEntitaRaynet.productCategory, content, ct);
             item.RaynetCategoryId = id;
             await _sql.UpdateProductCategoryId(id, item.Id, ct);
@@ -239,7 +239,7 @@ public class KmenovaKartaService
 
         foreach (var item in sortiment)
         {
-            var content = JsonContent.Create(new { name = item.KatAllTecky + " " + item.Nazev });
+            var content = JsonContent.Create(new { code01 = item.KatAllTecky + " " + item.Nazev });
             int id = await _httpVolani.ApiZalozV2Async("Sortiment", Models.Raynet.ApiEntitaRaynet.productLine, content, ct);
             item.RaynetProductLineId = id;
             await _sql.UpdateProductLineId(id, item.Id, ct);
@@ -272,7 +272,7 @@ public class KmenovaKartaService
             dokument.JmenoACesta.ToLower().StartsWith("https://") ||
             dokument.JmenoACesta.ToLower().StartsWith("http://"))
         {
-            var content = JsonContent.Create(new { url = dokument.JmenoACesta, description = dokument.Popis });
+            var content = JsonContent.Create(new { link = dokument.JmenoACesta, linkName = dokument.Popis });
             attachmentId = await _httpVolani.PridejPrilohuAsync(_popis, Models.Raynet.ApiEntitaRaynet.product, kmenovaKartaRayId, content, ct);
         }
         else

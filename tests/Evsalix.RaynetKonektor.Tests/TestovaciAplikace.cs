@@ -25,6 +25,7 @@ public class TestovaciAplikace : WebApplicationFactory<Program>
         ["WebApi:Service:Identifikace"] = Identifikace,
         ["WebApi:Webhook:SecretToken"] = WebhookToken,
         ["WebApi:Webhook:DescriptionApiKey"] = "konektor",
+        ["Logging:LogLevel:Evsalix"] = "Debug",
     };
 
     public TestovaciAplikace(params (string Klic, string? Hodnota)[] nastaveni)
@@ -50,6 +51,11 @@ public class TestovaciAplikace : WebApplicationFactory<Program>
         klient.DefaultRequestHeaders.Add("h-identifikace", Identifikace);
         return klient;
     }
+}
+
+/// <summary>Aplikace s výchozím nastavením sdílená testy třídy (IClassFixture potřebuje konstruktor bez parametrů).</summary>
+public class VychoziAplikace : TestovaciAplikace
+{
 }
 
 /// <summary>

@@ -35,9 +35,9 @@ public class MenaService
 
         var menaNew = new
         {
-            code = mena,
+            code02 = mena,
             symbol = mena,
-            name = menaNaRaynet.Nazev
+            code01 = menaNaRaynet.Nazev
         };
 
         int currencyId = await _httpVolani.ApiZalozV2Async(_popis, ApiEntitaRaynet.currency, JsonContent.Create(menaNew), ct);

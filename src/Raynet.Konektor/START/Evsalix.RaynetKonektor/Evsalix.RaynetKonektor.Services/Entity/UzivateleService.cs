@@ -47,7 +47,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
                     throw new InvalidOperationException("Neplatná licence: " + rLicence.Zprava);
 
                 //získá uzivatele ke zpracování
-                List<Models.Uzivatele.UzivatelDB> lUzivatele = await _sql.NactiZLoguAsync(0, jeServis, new(), ct);
+                List<Models.Uzivatele.UzivatelDB> lUzivatele = await _sql.NactiZLoguAsync(infoBehu.Id, jeServis, new(), ct);
 
                 _logger.LogInformation("{Popis} - Začínám aktualizaci uživatelů - Počet ke zpracování: {Pocet}", _popis, lUzivatele.Count);
 
