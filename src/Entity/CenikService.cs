@@ -84,7 +84,7 @@ public class CenikService
                     var meny = cenik.PolozkyPodleMenOdDnes.Concat(cenik.PolozkyPodleMenDoVcera).Select(x => x.Mena).Prepend(hlavniMena).Distinct().ToList();
                     foreach (var mena in meny)
                     {
-                        int idMeny = await ZjistiIdMenyAsync(mena, lMeny, lMenyRaynet, ct);
+                        int idMeny = await _menaService.ZjistiRaynetIdMenyAsync(mena, lMeny, lMenyRaynet, ct);
                         int priceListId = await OdesliHlavickuAsync(cenik, mena, mena == hlavniMena, idMeny, ct);
 
                         var polozkyOdDnes = cenik.PolozkyPodleMenOdDnes.Where(x => x.Mena == mena).ToList();
@@ -167,33 +167,5 @@ public class CenikService
         }
 
         return (int)priceListId;
-    }
-
-    /// <summary>
-    /// Raynet ID měny: z HeIn, jinak podle kódu z Raynetu (a uloží se do HeIn), jinak se v Raynetu založí
-    /// </summary>
-    private async Task<int> ZjistiIdMenyAsync(string mena, List<MenaBase> lMeny, List<RaynetCurrency> lMenyRaynet, CancellationToken ct)
-    {
-        int? idMeny = lMeny.Where(x => x.KodMeny == mena).Select(x => x.RaynetCurrencyId).FirstOrDefault();
-        if (idMeny == null)
-        {
-            if (lMenyRaynet.Count == 0)
-                lMenyRaynet.AddRange(await _menaService.NactiMenyRaynetAsync(ct));
-
-            int? idMenyRaynet = lMenyRaynet.Where(x => x.Code02 == mena).Select(x => (int?)x.Id).FirstOrDefault();
-            MenaBase menaBase;
-            if (idMenyRaynet != null)
-            {
-                await _menaService.UpdateRaynetIdAsync((int)idMenyRaynet, mena, ct);
-                menaBase = new MenaBase { KodMeny = mena, RaynetCurrencyId = (int)idMenyRaynet };
-            }
-            else
-                menaBase = await _menaService.ZalozMenuRaynetAsync(mena, ct);
-
-            lMeny.Add(menaBase);
-            idMeny = menaBase.RaynetCurrencyId;
-        }
-
-        return (int)idMeny!;
     }
 }

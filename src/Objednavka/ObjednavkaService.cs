@@ -269,25 +269,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
 
                         //Načtu seznam z RAY meny, kdyby z toho něco bylo nenalezeno
                         List<RaynetCurrency> lMenyRayner = new List<RaynetCurrency>();
-                        int? idMeny = lMeny.Where(x => x.KodMeny == objednavka.Mena).Select(x => x.RaynetCurrencyId).FirstOrDefault();
-                        if (idMeny == null)
-                        {
-                            if (lMenyRayner.Count == 0)
-                                lMenyRayner = await _menaService.NactiMenyRaynetAsync(ct);
-
-                            int? idMenyRayner = lMenyRayner.Where(x => x.Code02 == objednavka.Mena).Select(x => (int?)x.Id).FirstOrDefault();
-                            Models.Mena.MenaBase mena;
-                            if (idMenyRayner != null)
-                            {
-                                await _menaService.UpdateRaynetIdAsync((int)idMenyRayner, objednavka.Mena, ct);
-                                mena = new Models.Mena.MenaBase { KodMeny = objednavka.Mena, RaynetCurrencyId = (int)idMenyRayner };
-                            }
-                            else
-                                mena = await _menaService.ZalozMenuRaynetAsync(objednavka.Mena, ct);
-
-                            lMeny.Add(mena);
-                            idMeny = mena.RaynetCurrencyId;
-                        }
+                        int idMeny = await _menaService.ZjistiRaynetIdMenyAsync(objednavka.Mena, lMeny, lMenyRayner, ct);
 
                         //Založení obchodního případu a objednávky
                         int idObchodniPripadRaynet = await ZalozObchodniPripadAsync(objednavka.ToBusinesCase((int)idMeny), ct);

@@ -73,4 +73,32 @@ public class MenaService
     {
         await _sql.UpdateRaynetIdAsync(currencyId, mena, ct);
     }
+
+    /// <summary>
+    /// Raynet ID měny: z HeIn, jinak podle kódu z Raynetu (a uloží se do HeIn), jinak se v Raynetu založí
+    /// </summary>
+    public async Task<int> ZjistiRaynetIdMenyAsync(string mena, List<MenaBase> lMeny, List<RaynetCurrency> lMenyRaynet, CancellationToken ct)
+    {
+        int? idMeny = lMeny.Where(x => x.KodMeny == mena).Select(x => x.RaynetCurrencyId).FirstOrDefault();
+        if (idMeny == null)
+        {
+            if (lMenyRaynet.Count == 0)
+                lMenyRaynet.AddRange(await NactiMenyRaynetAsync(ct));
+
+            int? idMenyRaynet = lMenyRaynet.Where(x => x.Code02 == mena).Select(x => (int?)x.Id).FirstOrDefault();
+            MenaBase menaBase;
+            if (idMenyRaynet != null)
+            {
+                await UpdateRaynetIdAsync((int)idMenyRaynet, mena, ct);
+                menaBase = new MenaBase { KodMeny = mena, RaynetCurrencyId = (int)idMenyRaynet };
+            }
+            else
+                menaBase = await ZalozMenuRaynetAsync(mena, ct);
+
+            lMeny.Add(menaBase);
+            idMeny = menaBase.RaynetCurrencyId;
+        }
+
+        return (int)idMeny!;
+    }
 }
