@@ -13,7 +13,6 @@ public class CenikService
 {
     private readonly ILogger<CenikService> _logger;
     private readonly SqlCenikService _sql;
-    private readonly MapovaniUzivAtributuService _mapovaniService;
     private readonly HttpVolaniCenikService _httpVolani;
     private readonly MenaService _menaService;
     private readonly EvsalixLicenceService _evsalixLicence;
@@ -32,14 +31,12 @@ public class CenikService
     public CenikService(
         ILogger<CenikService> logger,
         SqlCenikService sql,
-        MapovaniUzivAtributuService mapovaniService,
         HttpVolaniCenikService httpVolani,
         MenaService menaService,
         EvsalixLicenceService evsalixLicence)
     {
         _logger = logger;
         _sql = sql;
-        _mapovaniService = mapovaniService;
         _httpVolani = httpVolani;
         _menaService = menaService;
         _evsalixLicence = evsalixLicence;
@@ -60,8 +57,6 @@ public class CenikService
             {
                 throw new InvalidOperationException("Neplatná licence: " + platnost.Zprava);
             }
-
-            await _mapovaniService.ZiskejMapovani(Entita.Cenik, ct);
 
             string hlavniMena = (await _menaService.NactiHlavniMenuAsync(ct))!;
             List<MenaBase> lMeny = await _menaService.NactiMenyAsync(ct);

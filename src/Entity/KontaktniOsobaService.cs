@@ -15,6 +15,7 @@ public class KontaktniOsobaService
 {
     private readonly ILogger<KontaktniOsobaService> _logger;
     private readonly SqlKontaktniOsobaService _sql;
+    private readonly SqlOrganizaceService _sqlOrganizace;
     private readonly MapovaniUzivAtributuService _mapovaniService;
     private readonly HttpVolaniBaseService _httpVolani;
     private readonly EvsalixLicenceService _evsalixLicence;
@@ -26,12 +27,14 @@ public class KontaktniOsobaService
     public KontaktniOsobaService(
         ILogger<KontaktniOsobaService> logger,
         SqlKontaktniOsobaService sql,
+        SqlOrganizaceService sqlOrganizace,
         MapovaniUzivAtributuService mapovaniService,
         HttpVolaniBaseService httpVolani,
         EvsalixLicenceService evsalixLicence)
     {
         _logger = logger;
         _sql = sql;
+        _sqlOrganizace = sqlOrganizace;
         _mapovaniService = mapovaniService;
         _httpVolani = httpVolani;
         _evsalixLicence = evsalixLicence;
@@ -134,7 +137,7 @@ public class KontaktniOsobaService
 
     /// <summary>
     /// Srovná vztahy osoby k organizacím v Raynetu podle Heliosu (RaynetCompanyIds_l, RaynetPrimaryRelationshipCompanyId):
-    /// chybějící založí, primární nastaví, vztahy k organizacím, které osoba v Heliosu už nemá, smaže.
+    /// chybějící založí, primární nastaví, vztahy ke spárovaným organizacím, které osoba v Heliosu už nemá, smaže.
     /// </summary>
     private async Task SynchronizujVztahyAsync(int personId, KontaktniOsobaDB kontaktniOsoba, List<RaynetRelationshipDetail> lVztahyRay, CancellationToken ct)
     {
@@ -159,7 +162,10 @@ public class KontaktniOsobaService
             await ProvolejVztahAsync(HttpMethod.Post, $"{_apiEntitaRaynet}/{personId}/relationship/{primarni.Id}/setPrimary/", null, "nastavení primárního vztahu", ct);
         }
 
-        foreach (var vztah in lVztahyRay.Where(x => x.Id.HasValue && !lCompanyIds.Contains(x.Company?.Id ?? 0)))
+        // vztahy k organizacím, které Helios nezná (nespárované), zůstávají - jako u SqlKontaktniOsobaService.UpsertAsync
+        var lVztahyKeSmazani = lVztahyRay.Where(x => x.Id.HasValue && !lCompanyIds.Contains(x.Company?.Id ?? 0)).ToList();
+        HashSet<int> nesparovane = (await _sqlOrganizace.ZjistiNesparovane(lVztahyKeSmazani.Select(x => x.Company?.Id ?? 0).ToList(), ct)).ToHashSet();
+        foreach (var vztah in lVztahyKeSmazani.Where(x => !nesparovane.Contains(x.Company?.Id ?? 0)))
         {
             _logger.LogDebug("Mažu vztah RaynetRelationshipId: {Id}", vztah.Id);
             await ProvolejVztahAsync(HttpMethod.Delete, $"{_apiEntitaRaynet}/{personId}/relationship/{vztah.Id}/", null, "smazání vztahu", ct);
@@ -220,7 +226,9 @@ public class KontaktniOsobaService
 
                 try
                 {
-                    await UlozDoHeliosAsync(osobaRay, infoPolozky, ct);
+                    // vztahy k organizacím (relationships) vrací jen detail osoby, seznam je nemá
+                    var osobaDetail = await _httpVolani.ApiStahniByRayIdAsync<RaynetKontaktniOsobaDetail>(_popis, _apiEntitaRaynet, osobaRay.Id, ct);
+                    await UlozDoHeliosAsync(osobaDetail, infoPolozky, ct);
                     infoPolozky.Uspech();
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)

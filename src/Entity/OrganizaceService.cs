@@ -317,5 +317,11 @@ public class OrganizaceService
             sZmenou = organizace
         });
         infoPolozky.IdZaznamu = await _sql.UpsertAsync(organizace, _mapovaniService.DejMapovani(), ct);
+
+        // organizace založená z Raynetu dostane ExtId, aby šla později zneplatnit podle IdHeIn
+        if (puvodni == null && infoPolozky.IdZaznamu.HasValue)
+        {
+            await _httpVolani.ApiOdesliExtIdAsync(_popis, _apiEntitaRaynet, organizaceRay.Id, infoPolozky.IdZaznamu.Value.ToString(), ct);
+        }
     }
 }

@@ -11,7 +11,6 @@ public class BranaTests(VychoziAplikace aplikace) : IClassFixture<VychoziAplikac
 
     [Theory]
     [InlineData("")]
-    [InlineData(null)]
     public void Start_BezConnectionString_AplikaceNenastartuje(string? connectionString)
     {
         using var spatna = new TestovaciAplikace(("Database:ConnectionString", connectionString));

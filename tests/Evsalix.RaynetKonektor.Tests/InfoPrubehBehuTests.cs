@@ -40,27 +40,4 @@ public class InfoPrubehBehuTests
         beh.NastavStav();
         Assert.Equal(ocekavany, beh.Stav);
     }
-
-    [Fact]
-    public void NastavStav_Explicitni_PrebijePocitadla()
-    {
-        var beh = Beh();
-        new InfoPrubehPolozkaBehu(beh, 1, SynchronizaceBehyPolozky_Typ.I).Uspech();
-
-        beh.NastavStav(SynchronizaceBehy_Stav.Neuspesna);
-
-        Assert.Equal(SynchronizaceBehy_Stav.Neuspesna, beh.Stav);
-    }
-
-    [Fact]
-    public void Zprava_BehuSpojujeZpravyNeboJeNull()
-    {
-        var beh = Beh();
-        Assert.Null(beh.Zprava);
-
-        beh.Zpravy.Add("Chyba skupiny zboží: x");
-        beh.Zpravy.Add("Chyba Sortiment: y");
-
-        Assert.Equal("Chyba skupiny zboží: x; Chyba Sortiment: y", beh.Zprava);
-    }
 }

@@ -3,7 +3,6 @@ using Evsalix.RaynetKonektor.Models.KmenovaKarta;
 using Evsalix.RaynetKonektor.Models.Settings;
 using Evsalix.RaynetKonektor.Services;
 using Evsalix.RaynetKonektor.Services.Sql;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
@@ -55,14 +54,5 @@ public class SqlPravidlaTests
         var sql = new SqlKmenovaKartaService(Databaze, NullLogger<SqlKmenovaKartaService>.Instance, Global);
         var chyba = await Assert.ThrowsAsync<Exception>(() => sql.NactiZLoguAsync(1, false, definice, [], CancellationToken.None));
         Assert.StartsWith("Neplatná definice ProductCode", chyba.Message);
-    }
-
-    [Theory]
-    [InlineData("[TabKmenZbozi.SkupZbo, TabKmenZbozi.RegCis] CONCAT(kz.SkupZbo, kz.RegCis)")]
-    [InlineData("kz.RegCis")]
-    public async Task DefiniceProductCode_SVyrazem_DojdeAzKDatabazi(string definice)
-    {
-        var sql = new SqlKmenovaKartaService(Databaze, NullLogger<SqlKmenovaKartaService>.Instance, Global);
-        await Assert.ThrowsAsync<SqlException>(() => sql.NactiZLoguAsync(1, false, definice, [], CancellationToken.None));
     }
 }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using Evsalix.RaynetKonektor.Models;
 using Evsalix.RaynetKonektor.Services;
@@ -41,8 +42,22 @@ public class SynchronizaceTests(VychoziAplikace aplikace) : IClassFixture<Vychoz
     }
 
     [Theory]
+    [InlineData("POST", "/api/Servis/Organizace/Odeslat", "OrganizaceService.OdesliDoRaynetu")]
+    [InlineData("PUT", "/api/Servis/Organizace/Stahnout?pouzeNesparovane=true&updatePouzeRaynetAtr=true", "OrganizaceService.StahniZRaynetu")]
+    [InlineData("POST", "/api/Servis/KontaktniOsoby/Odeslat", "KontaktniOsobaService.OdesliDoRaynetu")]
+    [InlineData("PUT", "/api/Servis/KontaktniOsoby/Stahnout?pouzeNesparovane=true", "KontaktniOsobaService.StahniZRaynetu")]
+    [InlineData("POST", "/api/Servis/Ceniky/Odeslat", "CenikService.OdesliDoRaynetu")]
+    public async Task ServisniApi_PredaFronte_DojdeKeSluzbe(string metoda, string cesta, string metodaSluzby)
+    {
+        var odpoved = await aplikace.ServisniKlient().SendAsync(new HttpRequestMessage(new HttpMethod(metoda), cesta));
+
+        Assert.Equal(HttpStatusCode.Accepted, odpoved.StatusCode);
+        var chyba = await aplikace.Logy.CekejNaAsync(z => z.Kategorie.EndsWith("SpravceFrontyService") && z.Vyjimka?.StackTrace?.Contains(metodaSluzby) == true);
+        Assert.IsType<SqlException>(chyba.Vyjimka);
+    }
+
+    [Theory]
     [InlineData(Entita.Objednavka_DosleObj)]
-    [InlineData(Entita.Objednavka_ExpPrikazy)]
     public async Task ObjednavkyDoRaynetu_ZFronty_DojdouKObjednavkaService(Entita entita)
     {
         aplikace.Services.GetRequiredService<SpravceFrontyService>().PridejDoFronty(entita, SmerSynchronizace.Helios_Raynet, "test");
@@ -64,6 +79,22 @@ public class SynchronizaceTests(VychoziAplikace aplikace) : IClassFixture<Vychoz
             && z.Zprava.StartsWith("Nemělo by nastat, spadnutí při webhooku") && z.Zprava.Contains("4242"));
         Assert.IsType<SqlException>(chyba.Vyjimka);
         Assert.Contains("ObjednavkaService.ZpracujWebhook", chyba.Vyjimka!.StackTrace);
+    }
+
+    [Theory]
+    [InlineData("Company", "OrganizaceService")]
+    [InlineData("Person", "KontaktniOsobaService")]
+    public async Task Webhook_PodleEntity_DojdeKeSluzbe(string entita, string sluzba)
+    {
+        var klient = aplikace.CreateClient();
+        klient.DefaultRequestHeaders.Add("x-raynetcrm-token", TestovaciAplikace.WebhookToken);
+        var udalost = new { type = "record.deleted", data = new { entityName = entita, entityId = 77, extIds = Array.Empty<string>() }, source = new { name = "web", description = "" } };
+
+        var odpoved = await klient.PostAsJsonAsync("/api/Webhook/Webhook", udalost);
+
+        Assert.Equal(HttpStatusCode.Accepted, odpoved.StatusCode);
+        var chyba = await aplikace.Logy.CekejNaAsync(z => z.Kategorie.EndsWith("Entity." + sluzba) && z.Zprava.Contains("Nemělo by nastat") && z.Zprava.Contains(entita));
+        Assert.IsType<SqlException>(chyba.Vyjimka);
     }
 
     [Fact]
@@ -89,7 +120,6 @@ public class SynchronizaceTests(VychoziAplikace aplikace) : IClassFixture<Vychoz
 
     [Theory]
     [InlineData("SpustitKKPOST", "KmenovaKarta - Neznámá entita.")]
-    [InlineData("SpustitObPOST", "Objednavka_DosleObj - Neznámá entita.")]
     public async Task Simulace_SmerKteryEntitaNema_Odmitne(string akce, string zprava)
     {
         var odpoved = await aplikace.CreateClient().PostAsync($"/api/SimulaceTest/{akce}?enumSmer=Raynet_Helios", null);

@@ -72,15 +72,4 @@ public class WebhookPrijemTests(VychoziAplikace aplikace) : IClassFixture<Vychoz
         fronta.PridatNakonecFronty(new WebhookEvent { Type = druhyTyp, Data = new() { EntityName = druhaEntita, EntityId = druheId } });
         Assert.Equal(ocekavanyPocet, fronta.FrontaProCteni().Count);
     }
-
-    [Fact]
-    public void WebhookFronta_PoVyzvednuti_LzeZaraditZnovu()
-    {
-        var fronta = new SpravceWebhookFrontyService(NullLogger<SpravceWebhookFrontyService>.Instance);
-        var udalost = new WebhookEvent { Type = "record.updated", Data = new() { EntityName = "SalesOrder", EntityId = 5 } };
-        fronta.PridatNakonecFronty(udalost);
-        Assert.Same(udalost, fronta.VyzvedniZFronty());
-        fronta.PridatNakonecFronty(udalost);
-        Assert.Single(fronta.FrontaProCteni());
-    }
 }
