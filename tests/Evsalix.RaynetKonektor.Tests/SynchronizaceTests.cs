@@ -118,6 +118,15 @@ public class SynchronizaceTests(VychoziAplikace aplikace) : IClassFixture<Vychoz
         Assert.Contains("KmenovaKartaService.OdesliDoRaynetu", chyba.Vyjimka!.StackTrace);
     }
 
+    [Fact]
+    public async Task ResetZacatychChybujicichBehu_DojdeKHangfireService()
+    {
+        var odpoved = await aplikace.CreateClient().GetAsync("/api/AdminTools/ResetZacatyChybujiciBehyJob/1");
+
+        Assert.Equal(HttpStatusCode.InternalServerError, odpoved.StatusCode);
+        await aplikace.Logy.CekejNaAsync(z => z.Vyjimka is SqlException && z.Vyjimka.StackTrace!.Contains("HangfireService.ResetZacatyChybujiciBehyJob"));
+    }
+
     [Theory]
     [InlineData("SpustitKKPOST", "KmenovaKarta - Neznámá entita.")]
     public async Task Simulace_SmerKteryEntitaNema_Odmitne(string akce, string zprava)
