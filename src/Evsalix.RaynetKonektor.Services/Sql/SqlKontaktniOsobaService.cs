@@ -190,6 +190,7 @@ SET @IdVztahOrgKOs = (SELECT voko.ID
 
 IF @IdVztahOrgKOs IS NOT NULL
 BEGIN
+    UPDATE vokoe SET _RaynetPrimary = 0 FROM TabVztahOrgKOs_EXT vokoe INNER JOIN TabVztahOrgKOs voko ON voko.ID = vokoe.ID WHERE voko.IDCisKOs = @IdKO AND voko.ID <> @IdVztahOrgKOs
     UPDATE TabVztahOrgKOs_EXT SET _RaynetPrimary = 1 WHERE ID = @IdVztahOrgKOs
     IF @@ROWCOUNT = 0
         INSERT TabVztahOrgKOs_EXT (ID, _RaynetPrimary) VALUES(@IdVztahOrgKOs, 1)
@@ -532,6 +533,7 @@ BEGIN
     RETURN
 END
 
+UPDATE vokoe SET _RaynetPrimary = 0 FROM TabVztahOrgKOs_EXT vokoe INNER JOIN TabVztahOrgKOs voko ON voko.ID = vokoe.ID WHERE voko.IDCisKOs = @IdKontOs AND voko.ID <> @IdVztahOrgKOs
 UPDATE TabVztahOrgKOs_EXT SET _RaynetPrimary = 1 WHERE ID = @IdVztahOrgKOs
 IF @@ROWCOUNT = 0
     INSERT TabVztahOrgKOs_EXT (ID, _RaynetPrimary) VALUES(@IdVztahOrgKOs, 1)";

@@ -82,7 +82,7 @@ namespace Evsalix.RaynetKonektor.Services.Sql
 
                                 // Vytvori/updatne se zaznam v DIC.
                                 "SET @DIC = NULLIF(@DIC, N'') \r\n" +
-                                "DECLARE @ISOZeme NVARCHAR(3) = ISNULL(LEFT(@DIC, PATINDEX('%[0-9]%', @DIC) - 1), N'CZ')\r\n" +
+                                "DECLARE @ISOZeme NVARCHAR(3) = ISNULL(NULLIF(LEFT(@DIC, ISNULL(NULLIF(PATINDEX('%[0-9]%', @DIC), 0), 1) - 1), N''), N'CZ')\r\n" +
                                 "IF (@DIC IS NOT NULL AND NOT EXISTS(SELECT * FROM TabDICOrg d WHERE d.CisloOrg = @CisloOrg AND ISOZeme = @ISOZeme AND DIC = @DIC) )\r\n" +
                                     "INSERT INTO TabDICOrg(CisloOrg, ISOZeme, DIC)\r\n" +
                                     "VALUES(@CisloOrg, @ISOZeme, @DIC) \r\n\r\n" +
