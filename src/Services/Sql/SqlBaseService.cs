@@ -35,7 +35,7 @@ namespace Evsalix.RaynetKonektor.Services.Sql
                 using (SqlCommand cmd = new SqlCommand(sql, connection))
                 {
                     cmd.CommandType = CommandType.Text;
-                    int x = await cmd.ExecuteNonQueryAsync(ct);
+                    await cmd.ExecuteNonQueryAsync(ct);
                 }
             }
         }
@@ -285,7 +285,7 @@ WHERE Id = @Id";
                     cmd.Parameters.Add(new SqlParameter("@PocetChybnychPolozek", SqlDbType.Int) { Value = infoPrubehBehu.PocNeuspesne });
                     cmd.Parameters.Add(new SqlParameter("@Zprava", SqlDbType.NVarChar) { Value = DbNullIfNull(infoPrubehBehu.Zprava) });
 
-                    var result = await cmd.ExecuteNonQueryAsync(ct);
+                    await cmd.ExecuteNonQueryAsync(ct);
                 }
             }
         }
@@ -402,8 +402,8 @@ dv.IdTab IN(" + string.Join(",", lZaznamy.Select(x => x.Id)) + ")";
                     {
                         while (await reader.ReadAsync(ct))
                         {
-                            int idDokVazba = reader.GetInt32("IdTab");
-                            var zaznam = zaznamyPodleId[idDokVazba];
+                            int idTab = reader.GetInt32("IdTab");
+                            var zaznam = zaznamyPodleId[idTab];
                             zaznam.Dokumenty.Add(new()
                             {
                                 Id = reader.GetInt32("ID"),
@@ -496,11 +496,11 @@ END
 
                     parametry = new
                     {
-                        DSmer = 0,
+                        DSmer = (int)SmerSynchronizace.Helios_Raynet,
                         DEntita = (int)entita,
                         DChytatZmenyOd = _globalSetting.ChytatZmenyOd,
                         DAutor = _globalSetting.UzivatelKonektoru,
-                        DStavOK = 0,
+                        DStavOK = (int)SynchronizaceBehy_Stav.Uspesna,
                         IdProbihajiciBeh = idProbihajiciBeh,
                         DHlavniTabulka = hlavniTabulka
                     };
@@ -551,7 +551,7 @@ IF @@ROWCOUNT = 0
                     cmd.Parameters.Add(new SqlParameter("@IdentVazby", SqlDbType.Int) { Value = identVazby });
                     cmd.Parameters.Add(new SqlParameter("@IdTab", SqlDbType.Int) { Value = idTab });
 
-                    var result = await cmd.ExecuteNonQueryAsync(ct);
+                    await cmd.ExecuteNonQueryAsync(ct);
                 }
             }
         }

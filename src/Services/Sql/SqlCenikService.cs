@@ -118,7 +118,7 @@ IF @@ROWCOUNT = 0
                 cmd.CommandType = CommandType.Text;
                 cmd.Parameters.Add(new SqlParameter("@_RaynetPriceListId", SqlDbType.Int) { Value = priceListId });
                 cmd.Parameters.Add(new SqlParameter("@ID", SqlDbType.Int) { Value = idCenovaUroven });
-                int rows = await cmd.ExecuteNonQueryAsync(ct);
+                await cmd.ExecuteNonQueryAsync(ct);
             }
         }
 

@@ -16,10 +16,10 @@ namespace Evsalix.RaynetKonektor.Services.Sql
         }
 
         /// <summary>
-        /// Uloží dokument do DB a vlákne do záznamu/faktury
+        /// Uloží dokument do DB a vlákne do záznamu
         /// </summary>
-        /// <param name="identVazby">ID vystavené faktury</param>
-        /// <param name="idTab">ID tabulky</param>
+        /// <param name="identVazby">Druh vazby dokumentu (TabDokumVazba.IdentVazby)</param>
+        /// <param name="idTab">ID záznamu, ke kterému se dokument váže</param>
         public async Task<int> UlozDokumentDoDBAsync(string popis, string jmenoACesta, long velikostSouboru, byte[] dataDokument, int identVazby, int idTab, int raynetAttachmentId, CancellationToken ct)
         {
             if (dataDokument == null)

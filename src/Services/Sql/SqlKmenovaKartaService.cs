@@ -51,11 +51,11 @@ public class SqlKmenovaKartaService : SqlBaseService
 		using var connection = Connection();
 
 		await connection.OpenAsync(ct);
-		string sql103_update = @"UPDATE TabKmenZbozi_EXT SET _RaynetProductId = @_RaynetProductId WHERE ID = @ID
+		string sqlUpdate = @"UPDATE TabKmenZbozi_EXT SET _RaynetProductId = @_RaynetProductId WHERE ID = @ID
 IF @@ROWCOUNT = 0
     INSERT TabKmenZbozi_EXT (ID, _RaynetProductId) VALUES(@ID, @_RaynetProductId)";
 
-		using var cmd = new SqlCommand(sql103_update, connection)
+		using var cmd = new SqlCommand(sqlUpdate, connection)
 		{
 			CommandType = CommandType.Text
 		};
@@ -64,7 +64,7 @@ IF @@ROWCOUNT = 0
 		{
 			cmd.Parameters.Add(new SqlParameter("@_RaynetProductId", SqlDbType.Int) { Value = productId });
 			cmd.Parameters.Add(new SqlParameter("@ID", SqlDbType.Int) { Value = idKmenovaKarta });
-			var rowsAffected = await cmd.ExecuteNonQueryAsync(ct);
+			await cmd.ExecuteNonQueryAsync(ct);
 		}
 		finally
 		{
@@ -81,7 +81,7 @@ IF @@ROWCOUNT = 0
         var pcPozadaneSloupce = tPC.pozadaneSloupce; // ty se mi hodí do where
         _lAtributyStandart.AddRange(pcPozadaneSloupce);  // kdybych omylem při tvorbě sql dotazu chtěl k nim přidat nějaké LEFT JOIN nebo UNION
 
-        string sql101_kmenova_karta = $@"DECLARE @DnesniPulnoc DATETIME = CONVERT(DATETIME,CONVERT(DATE, GETDATE()))
+        string sqlKmenovaKarta = $@"DECLARE @DnesniPulnoc DATETIME = CONVERT(DATETIME,CONVERT(DATE, GETDATE()))
 
 SELECT DISTINCT
     JeDelete = 0,
@@ -89,7 +89,7 @@ SELECT DISTINCT
     kz.Nazev1,
     kz.SkupZbo,
     ProductCode = {tPC.pcDefinice},
-    MJ = IIF(k.KmenoveKarty_TypMJ = 0, kz.MJEvidence, kz.MJVystup),
+    MJ = IIF(k.KmenoveKarty_TypMJ = {(int)KonfigKmenKartyTypMJ.MJEvidence}, kz.MJEvidence, kz.MJVystup),
     kz.Poznamka,
     SazbaDPHAktVystup =
         ISNULL(
@@ -139,11 +139,11 @@ LEFT JOIN TabSortiment_EXT se ON (se.ID = kz.IdSortiment AND k.KmenoveKarty_Sync
 WHERE kz.JeNovaVetaEditor = 0 ";
         // where klauzule pro "zájmové" atributy (obsahuje různé napojení na uživatelské atributy)
 
-        var pcZajmoveSloupce = VytvorWhereProZajmoveAtributyLogu(_hlavniTabulka, _lAtributyStandart, mapovani);
+        var sqlZajmoveAtributyLogu = VytvorWhereProZajmoveAtributyLogu(_hlavniTabulka, _lAtributyStandart, mapovani);
 
 		// synchroniazce změn DOKUMENTŮ, CENÍKŮ a zařazení do ke synchronizaci jejich KARET
 		// pozn.: musím pokračovat navazující temp tabulkou, protože na ni navazují metody dodatečných údajů: PridejUzivSloupce a PridejDokumenty
-		string sql102_synch_dokumentu_a_ceniku = $@"--- kdyby bylo pomalé, odliju si data bokem do temp...
+		string sqlSynchDokumentuACeniku = $@"--- kdyby bylo pomalé, odliju si data bokem do temp...
 
 DECLARE @TabIdKZ TABLE (ID INT IDENTITY, IdKZ INT, DatACasPoslZmeny DATETIME)
 DECLARE @TabDokumentyKeSmazani TABLE (ID INT IDENTITY, IdKZ INT, RaynetAttachmentId INT, DatACasPoslZmeny DATETIME)
@@ -264,7 +264,7 @@ SELECT DISTINCT
     kz.Nazev1,
     kz.SkupZbo,                    
     ProductCode = {tPC.pcDefinice},
-    MJ = IIF(k.KmenoveKarty_TypMJ = 0, kz.MJEvidence, kz.MJVystup),
+    MJ = IIF(k.KmenoveKarty_TypMJ = {(int)KonfigKmenKartyTypMJ.MJEvidence}, kz.MJEvidence, kz.MJVystup),
     kz.Poznamka,
     SazbaDPHAktVystup =
         ISNULL(
@@ -315,8 +315,7 @@ LEFT JOIN TabSkupinyZbozi_EXT sze ON (sze.ID = sz.ID AND k.KmenoveKarty_SynchSku
 LEFT JOIN TabSortiment_EXT se ON (se.ID = kz.IdSortiment AND k.KmenoveKarty_SynchSortiment = 1)
 WHERE kz.ID IS NULL OR (kz.JeNovaVetaEditor = 0 AND kze._RaynetSynchronizace = 1)";
 
-		List<KmenovaKartaDB> lKmenoveKartyZLogu = await NactiZaznamyKeZpracovaniAsync<KmenovaKartaDB>(idProbihajiciBeh, Models.Entita.KmenovaKarta, jeServis, sql101_kmenova_karta, pcZajmoveSloupce, sql102_synch_dokumentu_a_ceniku, _hlavniTabulka, ct);
-		return lKmenoveKartyZLogu;
+		return await NactiZaznamyKeZpracovaniAsync<KmenovaKartaDB>(idProbihajiciBeh, Models.Entita.KmenovaKarta, jeServis, sqlKmenovaKarta, sqlZajmoveAtributyLogu, sqlSynchDokumentuACeniku, _hlavniTabulka, ct);
 	}
 
 	public async Task PridejUzivSloupceAsync(List<KmenovaKartaDB> lZaznamy, List<MapovaniUzivAtributu> mapovani, CancellationToken ct)
@@ -341,11 +340,11 @@ WHERE kz.ID IS NULL OR (kz.JeNovaVetaEditor = 0 AND kze._RaynetSynchronizace = 1
             omezeniSkupinZbozi = "WHERE sz.SkupZbo IN @skupinyZbozi";
             parametry = new { skupinyZbozi };
         }
-        string sql102_getSkupiny = $@"SELECT DISTINCT sz.ID, sz.SkupZbo, sz.Nazev, RaynetProductCategoryId = sze._RaynetProductCategoryId
+        string sqlGetSkupiny = $@"SELECT DISTINCT sz.ID, sz.SkupZbo, sz.Nazev, RaynetProductCategoryId = sze._RaynetProductCategoryId
 FROM TabSkupinyZbozi sz 
 LEFT JOIN TabSkupinyZbozi_EXT sze ON sze.ID = sz.ID  
 {omezeniSkupinZbozi}";
-        var cmd = new CommandDefinition(sql102_getSkupiny, parametry, cancellationToken: ct);
+        var cmd = new CommandDefinition(sqlGetSkupiny, parametry, cancellationToken: ct);
         var lData = await connection.QueryAsync<SkupinaZboziBase>(cmd);
         return [.. lData];
     }
@@ -354,11 +353,11 @@ LEFT JOIN TabSkupinyZbozi_EXT sze ON sze.ID = sz.ID
         using var connection = Connection();
 
         await connection.OpenAsync(ct);
-        string sql103_getSortiment = @$"SELECT DISTINCT s.ID, s.KatAllTecky, s.Nazev, se._RaynetProductLineId
+        string sqlGetSortiment = @$"SELECT DISTINCT s.ID, s.KatAllTecky, s.Nazev, se._RaynetProductLineId
 FROM TabSortiment s 
 LEFT JOIN TabSortiment_EXT se ON se.ID = s.ID  
 {(idsSortiment.Count == 0 ? "" : $" WHERE  s.Id IN({string.Join(',', idsSortiment)})")}";
-        var cmd = new CommandDefinition(sql103_getSortiment, cancellationToken: ct);
+        var cmd = new CommandDefinition(sqlGetSortiment, cancellationToken: ct);
         var lData = await connection.QueryAsync<SortimentBase>(cmd);
         return [.. lData];
     }
@@ -367,11 +366,11 @@ LEFT JOIN TabSortiment_EXT se ON se.ID = s.ID
         using var connection = Connection();
 
         await connection.OpenAsync(ct);
-        string sql104_update = @"UPDATE TabSkupinyZbozi_EXT SET _RaynetProductCategoryId = @_RaynetProductCategoryId WHERE ID = @ID
+        string sqlUpdate = @"UPDATE TabSkupinyZbozi_EXT SET _RaynetProductCategoryId = @_RaynetProductCategoryId WHERE ID = @ID
 IF @@ROWCOUNT = 0
     INSERT TabSkupinyZbozi_EXT (ID, _RaynetProductCategoryId) VALUES(@ID, @_RaynetProductCategoryId)";
 
-        using var cmd = new SqlCommand(sql104_update, connection)
+        using var cmd = new SqlCommand(sqlUpdate, connection)
         {
             CommandType = CommandType.Text
         };
@@ -380,7 +379,7 @@ IF @@ROWCOUNT = 0
         {
             cmd.Parameters.Add(new SqlParameter("@_RaynetProductCategoryId", SqlDbType.Int) { Value = productCategoryId });
             cmd.Parameters.Add(new SqlParameter("@ID", SqlDbType.Int) { Value = idSkupinaZbozi });
-            var rowsAffected = await cmd.ExecuteNonQueryAsync(ct);
+            await cmd.ExecuteNonQueryAsync(ct);
         }
         finally
         {
@@ -393,11 +392,11 @@ IF @@ROWCOUNT = 0
         using var connection = Connection();
 
         await connection.OpenAsync(ct);
-        string sql104_update = @"UPDATE TabSortiment_EXT SET _RaynetProductLineId = @_RaynetProductLineId WHERE ID = @ID
+        string sqlUpdate = @"UPDATE TabSortiment_EXT SET _RaynetProductLineId = @_RaynetProductLineId WHERE ID = @ID
 IF @@ROWCOUNT = 0
     INSERT TabSortiment_EXT (ID, _RaynetProductLineId) VALUES(@ID, @_RaynetProductLineId)";
 
-        using var cmd = new SqlCommand(sql104_update, connection)
+        using var cmd = new SqlCommand(sqlUpdate, connection)
         {
             CommandType = CommandType.Text
         };
@@ -406,7 +405,7 @@ IF @@ROWCOUNT = 0
         {
             cmd.Parameters.Add(new SqlParameter("@_RaynetProductLineId", SqlDbType.Int) { Value = productLineId });
             cmd.Parameters.Add(new SqlParameter("@ID", SqlDbType.Int) { Value = idSortiment });
-            var rowsAffected = await cmd.ExecuteNonQueryAsync(ct);
+            await cmd.ExecuteNonQueryAsync(ct);
         }
         finally
         {
@@ -420,17 +419,15 @@ IF @@ROWCOUNT = 0
         using var connection = Connection();
 
         await connection.OpenAsync(ct);
-        const string sql105_select_url = @"SELECT KmenoveKarty_DefiniceProductCode FROM GTabRaynetKonektor_Konfigurace";
-        using var cmd = new SqlCommand(sql105_select_url, connection)
+        const string sqlSelectDefiniceProductCode = @"SELECT KmenoveKarty_DefiniceProductCode FROM GTabRaynetKonektor_Konfigurace";
+        using var cmd = new SqlCommand(sqlSelectDefiniceProductCode, connection)
         {
             CommandType = CommandType.Text
         };
 
         try
         {
-            var value = await cmd.ExecuteScalarAsync(ct);
-
-            return NullIfDBNull_String(value);
+            return NullIfDBNull_String(await cmd.ExecuteScalarAsync(ct));
         }
         finally
         {

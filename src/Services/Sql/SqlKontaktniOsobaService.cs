@@ -52,7 +52,7 @@ IF @@ROWCOUNT = 0
             cmd.Parameters.Add(new SqlParameter("@_RaynetPersonId", SqlDbType.Int) { Value = personId });
             cmd.Parameters.Add(new SqlParameter("@ID", SqlDbType.Int) { Value = idKontOs });
 
-            var iRes = await cmd.ExecuteNonQueryAsync(ct);
+            await cmd.ExecuteNonQueryAsync(ct);
         }
     }
 
@@ -64,17 +64,17 @@ IF @@ROWCOUNT = 0
         await using var connection = Connection();
         await connection.OpenAsync(ct);
 
-        var tmpCompanyIds = "";
+        var sqlInsertCompanyIds = "";
         if (kontaktniOsoba.RaynetCompanyIds_l.Count > 0)
         {
-            tmpCompanyIds = "INSERT @TabCompanyIds(_RaynetCompanyId)\r\nVALUES"
+            sqlInsertCompanyIds = "INSERT @TabCompanyIds(_RaynetCompanyId)\r\nVALUES"
                            + string.Join(',', kontaktniOsoba.RaynetCompanyIds_l.Select(x => $"({x})"));
         }
 
         string sql = @"DECLARE @IdKO INT, @IdOrg INT, @IdEmail INT, @IdMobil INT, @IdVztahOrgKOs INT
 		, @IdKontakt INT, @JeNovyZaznam BIT = 0
 DECLARE @TabCompanyIds TABLE (_RaynetCompanyId INT, IdOrgHelios INT) 
-" + tmpCompanyIds + @"
+" + sqlInsertCompanyIds + @"
 SELECT @IdKO = cko.ID
 FROM TabCisKOs_EXT ckoe
 INNER JOIN TabCisKOs cko ON cko.ID = ckoe.ID
@@ -223,12 +223,7 @@ SELECT @IdKO";
                 { Value = DbNullIfNull(item.Value) });
         }
 
-        var sqlO = await cmd.ExecuteScalarAsync(ct);
-        int? res=  NullIfDBNull_Int(sqlO) is { } value
-            ? Convert.ToInt32(value)
-            : null;
-
-        return res;
+        return NullIfDBNull_Int(await cmd.ExecuteScalarAsync(ct));
     }
 
     //------------------------------------------------------------------------------------------------------------------
@@ -344,7 +339,7 @@ DELETE  t
 FROM @TabIdKOs t
 OUTER APPLY (SELECT DatZpracovani = MAX(sbp.DatZpracovani)
              FROM GTabRaynetKonektor_SynchronizaceBehyPolozky sbp
-            WHERE sbp.IdZaznamu = t.IdKO AND sbp.Entita = {2} AND sbp.Stav = {0} AND sbp.Smer = {0}
+            WHERE sbp.IdZaznamu = t.IdKO AND sbp.Entita = {(int)Entita.KontaktniOsoba} AND sbp.Stav = {(int)SynchronizaceBehyPolozky_Stav.Uspesna} AND sbp.Smer = {(int)SmerSynchronizace.Helios_Raynet}
 ) x
 WHERE ISNULL(x.DatZpracovani, DATEADD(day,-1,t.DatACasPoslZmeny))  >= t.DatACasPoslZmeny
 
@@ -456,10 +451,10 @@ FROM TabCisKOs_EXT ckoe
 INNER JOIN TabCisKOs cko on cko.ID = ckoe.ID                         
 WHERE ckoe._RaynetPersonId = @_RaynetPersonId";
 
-            var maybeOrder = await connection.QueryAsync<KontaktniOsobaBase>(new CommandDefinition(sql, parameters, cancellationToken: ct));
+            var kontaktniOsoby = await connection.QueryAsync<KontaktniOsobaBase>(new CommandDefinition(sql, parameters, cancellationToken: ct));
 
             // nebude to null pokud nenajde nic
-            hZaznam = maybeOrder.FirstOrDefault();
+            hZaznam = kontaktniOsoby.FirstOrDefault();
 
 
             if (hZaznam != null)
@@ -471,7 +466,7 @@ WHERE ckoe._RaynetPersonId = @_RaynetPersonId";
     }
 
     /// <summary>
-    /// Přidá do předaných kontaktních osob na konec určité ({) uživatelské sloupce
+    /// Přidá do předaných kontaktních osob na konec určité uživatelské sloupce
     /// </summary>
     public async Task PridejUzivSloupceAsync(List<KontaktniOsobaDB> lZaznamy, List<MapovaniUzivAtributu> mapovani, CancellationToken ct)
     {
@@ -512,7 +507,7 @@ COMMIT                   ";
         await using var _ = cmd;
 
         cmd.Parameters.Add(new SqlParameter("@_RaynetPersonId", SqlDbType.Int) { Value = DbNullIfNull(personId) });
-        var iRes = await cmd.ExecuteNonQueryAsync(ct);
+        await cmd.ExecuteNonQueryAsync(ct);
     }
 
     public async Task UpdateVztahJakoPrimarniAsync(int idKontOs, int companyId, CancellationToken ct)
@@ -543,7 +538,7 @@ IF @@ROWCOUNT = 0
 
         cmd.Parameters.Add(new SqlParameter("@IdKontOs", SqlDbType.Int) { Value = idKontOs });
         cmd.Parameters.Add(new SqlParameter("@CompanyId", SqlDbType.Int) { Value = companyId });
-        var iRes = await cmd.ExecuteNonQueryAsync(ct);
+        await cmd.ExecuteNonQueryAsync(ct);
     }
 
     public async Task<List<int>> ZjistiNesparovane(List<int> personIds, CancellationToken ct)
@@ -562,10 +557,10 @@ IF @@ROWCOUNT = 0
 (
     ID int NOT NULL PRIMARY KEY
 );";
-        var createCmd = new SqlCommand(sql, connection);
-        await using (createCmd)
+        var cmd = new SqlCommand(sql, connection);
+        await using (cmd)
         {
-            await createCmd.ExecuteNonQueryAsync(ct);
+            await cmd.ExecuteNonQueryAsync(ct);
         }
 
         // vložení ID
@@ -573,10 +568,10 @@ IF @@ROWCOUNT = 0
         {
             sql = @"INSERT INTO #PersonIds(ID)
 VALUES " + string.Join(",", idChunk.Select(id => $"({id})")) + ";";
-            createCmd = new SqlCommand(sql, connection);
-            await using (createCmd)
+            cmd = new SqlCommand(sql, connection);
+            await using (cmd)
             {
-                await createCmd.ExecuteNonQueryAsync(ct);
+                await cmd.ExecuteNonQueryAsync(ct);
             }
         }
 
@@ -589,10 +584,10 @@ WHERE NOT EXISTS
     FROM TabCisKos_EXT ckoe
     WHERE ckoe._RaynetPersonId = p.ID
 );";
-        createCmd = new SqlCommand(sql, connection);
-        await using (createCmd)
+        cmd = new SqlCommand(sql, connection);
+        await using (cmd)
         {
-            var reader = await createCmd.ExecuteReaderAsync(ct);
+            var reader = await cmd.ExecuteReaderAsync(ct);
             await using (reader)
             {
                 while (await reader.ReadAsync(ct))

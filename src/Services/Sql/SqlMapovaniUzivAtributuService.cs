@@ -33,9 +33,7 @@ WHERE Entita = @Entita";
             },
             cancellationToken: ct
         ));
-        List<MapovaniUzivAtributuDB> rowsDB = rows.ToList();
-
-        return rowsDB.Select(x => new MapovaniUzivAtributu
+        return rows.Select(x => new MapovaniUzivAtributu
         {
             SystemovyHelios = x.SystemovyHelios,
             SystemovyRaynet = x.SystemovyRaynet,

@@ -35,7 +35,7 @@ IF @@ROWCOUNT = 0
             cmd.Parameters.Add(new SqlParameter("@_RaynetCurrencyId", System.Data.SqlDbType.Int) { Value = currencyId });
             cmd.Parameters.Add(new SqlParameter("@Mena", System.Data.SqlDbType.NVarChar, mena.Length) { Value = mena });
 
-            int result = await cmd.ExecuteNonQueryAsync(ct);
+            await cmd.ExecuteNonQueryAsync(ct);
         }
         finally
         {
@@ -44,7 +44,6 @@ IF @@ROWCOUNT = 0
     }
     public async Task<List<MenaBase>> NactiMenyAsync(CancellationToken ct)
     {
-        List<MenaBase> currencies = [];
         using var connection = Connection();
 
         await connection.OpenAsync(ct);
@@ -59,11 +58,7 @@ INNER JOIN TabKodMen_EXT kme ON (kme.ID = km.ID AND kme._RaynetCurrencyId IS NOT
             param,
             cancellationToken: ct
         ));
-        List<MenaBase> rowsDB = rows.ToList();
-
-        currencies = rowsDB;
-
-        return currencies;
+        return rows.ToList();
     }
     public async Task<MenaDB?> NactiMenuAsync(string kod, CancellationToken ct)
     {
@@ -76,13 +71,13 @@ INNER JOIN TabKodMen_EXT kme ON (kme.ID = km.ID AND kme._RaynetCurrencyId IS NOT
             $"LEFT JOIN TabKodMen_EXT kme ON (kme.ID = km.ID)\r\n" +
             $"WHERE km.Kod = @Kod";
 
-        IEnumerable<MenaDB> polozkyDB = await connection.QueryAsync<MenaDB>(new CommandDefinition(
+        IEnumerable<MenaDB> menyDB = await connection.QueryAsync<MenaDB>(new CommandDefinition(
             sql,
             param,
             cancellationToken: ct
         ));
 
-        return polozkyDB.FirstOrDefault();
+        return menyDB.FirstOrDefault();
     }
     public async Task<string> NactiHlavniMenuAsync(CancellationToken ct)
     {

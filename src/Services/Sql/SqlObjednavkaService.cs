@@ -135,7 +135,7 @@ SELECT @IdAktivity                       ";
         #endregion
 
         #region Kontaktní Jednání - Položky
-        public async Task<int> ZalozPolozkuAsync(RaynetObjednavkaDetail.RaynetObjednavkaDetailItem objednavkaRayItem, string mena, int salesOrderId, CancellationToken ct)
+        public async Task<int> ZalozPolozkuAsync(RaynetObjednavkaDetail.RaynetObjednavkaDetailItem objednavkaRayItem, string mena, int idAktivity, CancellationToken ct)
         {
             using var connection = Connection();
             await connection.OpenAsync(ct);
@@ -234,7 +234,7 @@ END                    ";
             cmd.Parameters.Add(new SqlParameter("@Mnozstvi", SqlDbType.Decimal) { Value = DbNullIfNull(objednavkaRayItem.Count) });
             cmd.Parameters.Add(new SqlParameter("@SazbaDPH", SqlDbType.Int) { Value = DbNullIfNull(objednavkaRayItem.TaxRate) });
             cmd.Parameters.Add(new SqlParameter("@JCbezDaniVal", SqlDbType.Decimal) { Value = DbNullIfNull(objednavkaRayItem.Price) });
-            cmd.Parameters.Add(new SqlParameter("@IdAktivity", SqlDbType.Int) { Value = DbNullIfNull(salesOrderId) });
+            cmd.Parameters.Add(new SqlParameter("@IdAktivity", SqlDbType.Int) { Value = DbNullIfNull(idAktivity) });
             cmd.Parameters.Add(new SqlParameter("@MJ", SqlDbType.NVarChar, (objednavkaRayItem.Unit ?? "").Length) { Value = DbNullIfNull(objednavkaRayItem.Unit) });
             cmd.Parameters.Add(new SqlParameter("@Mena", SqlDbType.NVarChar, 3) { Value = DbNullIfNull(mena) });
 

@@ -131,8 +131,7 @@ namespace Evsalix.RaynetKonektor.Services.Sql
                 { Value = DbNullIfNull(item.Value) });
             }
 
-            var createdId = await cmd.ExecuteScalarAsync(ct);
-            return NullIfDBNull_Int(createdId);
+            return NullIfDBNull_Int(await cmd.ExecuteScalarAsync(ct));
         }
 
         public async Task<int?> UpdatePouzeRaynetichAtrAsync(OrganizaceBase organizace, CancellationToken ct)
@@ -171,8 +170,7 @@ namespace Evsalix.RaynetKonektor.Services.Sql
             cmd.Parameters.Add(new SqlParameter("@_RaynetCompanyId", SqlDbType.Int) { Value = DbNullIfNull(organizace.RaynetCompanyId) });
             cmd.Parameters.Add(new SqlParameter("@_RaynetRole", SqlDbType.Int) { Value = DbNullIfNull(organizace.RaynetRole) });
 
-            var createdId = await cmd.ExecuteScalarAsync(ct);
-            return NullIfDBNull_Int(createdId);
+            return NullIfDBNull_Int(await cmd.ExecuteScalarAsync(ct));
         }
 
         public async Task UpdateNaStavZakazanaOrganizaceAsync(int companyId, CancellationToken ct)
@@ -396,8 +394,8 @@ namespace Evsalix.RaynetKonektor.Services.Sql
                 sql = "INSERT INTO #CompanyIds(ID)\r\nVALUES " +
                         string.Join(",", chunk.Select(id => $"({id})")) + ";";
 
-                await using (var createCmd = new SqlCommand(sql, connection))
-                    await createCmd.ExecuteNonQueryAsync(ct);
+                await using (var insertCmd = new SqlCommand(sql, connection))
+                    await insertCmd.ExecuteNonQueryAsync(ct);
             }
 
             sql = @"SELECT c.ID

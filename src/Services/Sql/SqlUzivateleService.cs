@@ -30,8 +30,6 @@ namespace Evsalix.RaynetKonektor.Services.Sql
         /// </summary>
         public async Task<List<UzivatelDB>> NactiZLoguAsync(int idProbihajiciBeh, bool jeServis, List<MapovaniUzivAtributuService.MapovaniUzivAtributu> mapovani, CancellationToken ct)
         {
-            List<UzivatelDB> lUzivatele = new();
-
             //standardní récord - plní se vždycky
             string sSqlRecord = @"SELECT 
     cz.Id,
@@ -56,8 +54,7 @@ WHERE cz.JeNovaVetaEditor = 0 AND (ISNULL(cze._RaynetUserName,N'') <> N'' OR ISN
 ";
 
             //plnime co je do listu v T-SQL a pak zpracuje a vrátí...
-            lUzivatele = await base.NactiZaznamyKeZpracovaniAsync<UzivatelDB>(idProbihajiciBeh, Entita.Uzivatele, jeServis, sSqlRecord, sWhereLog, sSqlRecordLog, _hlavniTabulka, ct);
-            return lUzivatele;
+            return await base.NactiZaznamyKeZpracovaniAsync<UzivatelDB>(idProbihajiciBeh, Entita.Uzivatele, jeServis, sSqlRecord, sWhereLog, sSqlRecordLog, _hlavniTabulka, ct);
         }
 
         public async Task UpdateAsync(int id, int? raynetUserAccountId, CancellationToken ct)
@@ -78,7 +75,7 @@ IF @@ROWCOUNT = 0
                 {
                     cmd.Parameters.Add(new SqlParameter("@RaynetUserAccountId", SqlDbType.Int) { Value = base.DbNullIfNull(raynetUserAccountId) });
                     cmd.Parameters.Add(new SqlParameter("@ID", SqlDbType.Int) { Value = id });
-                    int count = await cmd.ExecuteNonQueryAsync(ct);
+                    await cmd.ExecuteNonQueryAsync(ct);
                 }
                 finally
                 {
