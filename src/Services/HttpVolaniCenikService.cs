@@ -41,7 +41,7 @@ public class HttpVolaniCenikService : HttpVolaniBaseService
                 $"API - {popis} - {popisApi} - vrátilo neúspěšnou odpověď (success != true). Odpověď: {jsonOdpoved}");
         }
         
-        // volitelné: když success=true, ale nějaká položka selhala
+        // i když success=true, nějaká položka mohla selhat
         if (data.Data.Any(x => !x.Success))
         {
             var chyby = JsonSerializer.Serialize(data.Data.Where(x => !x.Success));

@@ -28,10 +28,8 @@ public class HttpVolaniDokumentService : HttpVolaniBaseService
         }
 
         var jsonOdpoved = await response.Content.ReadAsStringAsync(ct);
-        var data = JsonSerializer.Deserialize<RaynetFileHeaderMetaInfo>(jsonOdpoved)
+        return JsonSerializer.Deserialize<RaynetFileHeaderMetaInfo>(jsonOdpoved)
                    ?? throw new Exception($"API - {popis} - {popisApi} - Nedeserializovatelná odpověď: {jsonOdpoved}");
-
-        return data;
     }
 
     public async Task<byte[]> ApiStahniSouborKlasikAsync(string popis, RaynetFileHeaderMetaInfo metaInfo, CancellationToken ct)
@@ -50,8 +48,6 @@ public class HttpVolaniDokumentService : HttpVolaniBaseService
                 $"API - {popis} - {popisApi} - se nezdařilo: {(int)response.StatusCode} {response.ReasonPhrase}. Body: {errorBody}");
         }
 
-        var data = await response.Content.ReadAsByteArrayAsync(ct);
-
-        return data;
+        return await response.Content.ReadAsByteArrayAsync(ct);
     }
 }

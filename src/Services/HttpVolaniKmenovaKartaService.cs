@@ -12,22 +12,22 @@ public class HttpVolaniKmenovaKartaService : HttpVolaniBaseService
     {
     }
 
-    public async Task ApiOdelsliLogoAsync(string popis, ApiEntitaRaynet apiEntitaRay, int productId, HttpContent httpContent, CancellationToken ct)
+    public async Task ApiOdesliLogoAsync(string popis, ApiEntitaRaynet apiEntitaRay, int productId, HttpContent httpContent, CancellationToken ct)
     {
-        await ApiOdesliZmazLogoAsync(popis, "odeslání loga", apiEntitaRay, productId, httpContent, HttpMethod.Post, ct);
+        await ApiOdesliSmazLogoAsync(popis, "odeslání loga", apiEntitaRay, productId, httpContent, HttpMethod.Post, ct);
     }
 
     public async Task ApiSmazLogoAsync(string popis, ApiEntitaRaynet apiEntitaRay, int productId, CancellationToken ct)
     {
-        await ApiOdesliZmazLogoAsync(popis, "smazání loga", apiEntitaRay, productId, null, HttpMethod.Delete, ct);
+        await ApiOdesliSmazLogoAsync(popis, "smazání loga", apiEntitaRay, productId, null, HttpMethod.Delete, ct);
     }
 
-    private async Task ApiOdesliZmazLogoAsync(string popis, string popisApi, ApiEntitaRaynet apiEntitaRay, int productId, HttpContent httpContent, HttpMethod httpMethod, CancellationToken ct)
+    private async Task ApiOdesliSmazLogoAsync(string popis, string popisApi, ApiEntitaRaynet apiEntitaRay, int productId, HttpContent httpContent, HttpMethod httpMethod, CancellationToken ct)
     {
 
-        var relativeUri_post_logo = $"{apiEntitaRay}/{productId}/image";
+        var relativeUri_logo = $"{apiEntitaRay}/{productId}/image";
 
-        using var response = await ProvolejRaynet(httpMethod, relativeUri_post_logo, httpContent, ct);
+        using var response = await ProvolejRaynet(httpMethod, relativeUri_logo, httpContent, ct);
 
         if (!response.IsSuccessStatusCode)
         {

@@ -15,11 +15,11 @@ public class HttpVolaniObjednavkaService : HttpVolaniBaseService
 
     public async Task<int> ApiZalozSPolozkamaAsync(string popis, ApiEntitaRaynet apiEntitaRay,  JsonContent jC, CancellationToken ct)
     {
-        var relativeUri_post_hlavickaPolozky = $"salesOrder/createWithItems";
+        var relativeUri_put_hlavickaPolozky = "salesOrder/createWithItems";
 
         var popisApi = "založení s položkama";
 
-        using var response = await ProvolejRaynet(HttpMethod.Put, relativeUri_post_hlavickaPolozky, jC, ct);
+        using var response = await ProvolejRaynet(HttpMethod.Put, relativeUri_put_hlavickaPolozky, jC, ct);
 
         if (!response.IsSuccessStatusCode)
         {

@@ -44,10 +44,8 @@ public class WebhookService
         }
 
         var responseJson = await response.Content.ReadAsStringAsync(ct);
-        var responseData = JsonSerializer.Deserialize<WebhookResponse>(responseJson)
+        return JsonSerializer.Deserialize<WebhookResponse>(responseJson)
                         ?? throw new Exception("Nedeserializovatelná odpověď: " + responseJson);
-
-        return responseData;
     }
 
     public async Task Zaloz(CancellationToken ct)

@@ -58,20 +58,18 @@ namespace Evsalix.RaynetKonektor.Services.HttpVolani
 
             httpRequest.Headers.Add("X-Instance-Name", _apiNastaveni?.NazevInstance);
 
-            var httpResponse = await _httpClient.SendAsync(httpRequest, ct);
-
-            return httpResponse;
+            return await _httpClient.SendAsync(httpRequest, ct);
         }
 
         private async Task NactiRayApiNastaveni(CancellationToken ct)
         {
-            KonfiguracePluginu konfPluginuZ = await _sql.NactiKonfiguraciPluginu(ct);
+            KonfiguracePluginu konfiguracePluginu = await _sql.NactiKonfiguraciPluginu(ct);
 
             _apiNastaveni = new RayApiSettings
             {
-                UzivJmeno = konfPluginuZ.ZakladniUdaje.ApiUzivatel,
-                ApiKlic = konfPluginuZ.ZakladniUdaje.ApiKlic,
-                NazevInstance = konfPluginuZ.ZakladniUdaje.ApiNazevInstance
+                UzivJmeno = konfiguracePluginu.ZakladniUdaje.ApiUzivatel,
+                ApiKlic = konfiguracePluginu.ZakladniUdaje.ApiKlic,
+                NazevInstance = konfiguracePluginu.ZakladniUdaje.ApiNazevInstance
             };
         }
 
@@ -493,8 +491,7 @@ namespace Evsalix.RaynetKonektor.Services.HttpVolani
         {
             RaynetAttachment_File uploadDat = await VytvorDokumentAsync(popis, content, ct);
 
-            int idDokumentu = await PridejPrilohuAsync(popis, apiEntitaRay, rayId, JsonContent.Create(uploadDat), ct);
-            return idDokumentu;
+            return await PridejPrilohuAsync(popis, apiEntitaRay, rayId, JsonContent.Create(uploadDat), ct);
         }
 
         private async Task<RaynetAttachment_File> VytvorDokumentAsync(string popis, MultipartFormDataContent content, CancellationToken ct)
@@ -513,11 +510,8 @@ namespace Evsalix.RaynetKonektor.Services.HttpVolani
 
             string jsonOdpoved = await response.Content.ReadAsStringAsync(ct);
 
-            RaynetAttachment_File odpoved =
-                JsonSerializer.Deserialize<RaynetAttachment_File>(jsonOdpoved)
+            return JsonSerializer.Deserialize<RaynetAttachment_File>(jsonOdpoved)
                 ?? throw new Exception($"API - {popis} - {popisApi} - Nedeserializovatelná odpověď: {jsonOdpoved}");
-
-            return odpoved;
         }
 
         public async Task<int> PridejPrilohuAsync(
