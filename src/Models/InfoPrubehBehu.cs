@@ -6,7 +6,7 @@ namespace Evsalix.RaynetKonektor.Models
     public class InfoPrubehBehu
     {
         /// <summary>
-        /// ID v DB tabulce "SynchronizaceLog". Atribut je definován až po uložení v DB.
+        /// ID v DB tabulce "GTabRaynetKonektor_SynchronizaceBehy". Atribut je definován až po uložení v DB.
         /// </summary>
         public int Id { get; set; }
         /// <summary>

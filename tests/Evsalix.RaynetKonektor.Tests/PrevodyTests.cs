@@ -61,9 +61,9 @@ public class PrevodyTests
     }
 
     [Fact]
-    public void Objednavka_ToBusinesCase_MenaKurzPravdepodobnostAKategorie()
+    public void Objednavka_ToBusinessCase_MenaKurzPravdepodobnostAKategorie()
     {
-        var pripad = Objednavka().ToBusinesCase(currencyId: 2);
+        var pripad = Objednavka().ToBusinessCase(currencyId: 2);
 
         Assert.Equal(("Objednávka OV-1/2026", 3, 9, 1000m, new DateOnly(2026, 3, 15)), (pripad.Name, pripad.Company, pripad.Owner, pripad.TotalAmount, pripad.ValidFrom));
         Assert.Equal((2, 24.5m, 80), (pripad.Currency, pripad.ExchangeRate, pripad.Probability));
@@ -73,7 +73,7 @@ public class PrevodyTests
     [Fact]
     public void Objednavka_BezOrganizaceVRaynetu_PrevodyOdmitnou()
     {
-        Assert.Equal("Organizace nemá RaynetCompanyId", Assert.Throws<Exception>(() => Objednavka(null).ToBusinesCase(2)).Message);
+        Assert.Equal("Organizace nemá RaynetCompanyId", Assert.Throws<Exception>(() => Objednavka(null).ToBusinessCase(2)).Message);
         Assert.Equal("Organizace nemá RaynetCompanyId", Assert.Throws<Exception>(() => Objednavka(null).ToRaynet(55, BezMapovani)).Message);
     }
 

@@ -16,7 +16,7 @@ namespace Evsalix.RaynetKonektor.Models.Cenik
 
         public CenikUpsertDoRaynetu ToRaynet(int currencyId, string mena)
         {
-            CenikUpsertDoRaynetu result = new()
+            return new CenikUpsertDoRaynetu
             {
                 Name = Nazev + " - " + mena,
                 Code = CenovaUroven + " - " + mena,
@@ -24,16 +24,15 @@ namespace Evsalix.RaynetKonektor.Models.Cenik
                 ValidFrom = DateOnly.FromDateTime(PolozkyOdDnes.FirstOrDefault()?.DatumOd ?? DateTime.Today),
                 ValidTill = (PolozkyOdDnes.FirstOrDefault()?.DatumDo == null) ? null : DateOnly.FromDateTime((PolozkyOdDnes.FirstOrDefault()?.DatumDo)!.Value)
             };
-            return result;
         }
 
-        public void RozduplikujPolozkyPodleMenOdDnes(string HM)
+        public void RozduplikujPolozkyPodleMenOdDnes(string hlavniMena)
         {
             PolozkyPodleMenOdDnes = new();
             PolozkyPodleMenOdDnes.AddRange(PolozkyOdDnes.Select(x => new PolozkaCenikuPodleMen
             {
                 RaynetProductId = x.RaynetProductId!.Value,
-                Mena = HM,
+                Mena = hlavniMena,
                 Cena = x.CenaKC!.Value,
                 DPH = null
             }));
@@ -78,13 +77,13 @@ namespace Evsalix.RaynetKonektor.Models.Cenik
             }
         }
 
-        public void RozduplikujPolozkyPodleMenDoVcera(string HM)
+        public void RozduplikujPolozkyPodleMenDoVcera(string hlavniMena)
         {
             PolozkyPodleMenDoVcera = new();
             PolozkyPodleMenDoVcera.AddRange(PolozkyDoVcera.Select(x => new PolozkaCenikuPodleMen
             {
                 RaynetProductId = x.RaynetProductId!.Value,
-                Mena = HM,
+                Mena = hlavniMena,
                 Cena = x.CenaKC!.Value,
                 DPH = null
             }));

@@ -42,8 +42,7 @@ public class KmenovaKartaDB : KmenovaKartaBase
 
         if (chybyVKonverzi.Length > 0)
         {
-            string vyjimka = $"Kmenovou kartu s HeIn ID {Id} nelze převést do formátu Raynetu:" + Environment.NewLine + chybyVKonverzi;
-            throw new InvalidDataException(vyjimka);
+            throw new InvalidDataException($"Kmenovou kartu s HeIn ID {Id} nelze převést do formátu Raynetu:" + Environment.NewLine + chybyVKonverzi);
         }
         
         kartaRaynet.CustomFields = UzivSloupce

@@ -26,7 +26,7 @@ namespace Evsalix.RaynetKonektor.Models.Objednavka
 
         public RaynetObjednavkaPut ToRaynet(int obchodniPripadId, MapovaniUzivAtributuService mapovaniService)
         {
-            RaynetObjednavkaPut objednavkaPut = new RaynetObjednavkaPut
+            return new RaynetObjednavkaPut
             {
                 Name = "Objednávka " + ParovaciZnak,
                 Company = RaynetCompanyId ?? throw new Exception("Organizace nemá RaynetCompanyId"),
@@ -40,13 +40,11 @@ namespace Evsalix.RaynetKonektor.Models.Objednavka
                 SalesOrderStatus = RaynetSalesOrderStatusId,
                 Category = RaynetSalesOrderCategoryId
             };
-
-            return objednavkaPut;
         }
 
-        public RaynetObchodniPripadPut ToBusinesCase(int currencyId)
+        public RaynetObchodniPripadPut ToBusinessCase(int currencyId)
         {
-            RaynetObchodniPripadPut obchodniPripadPut = new RaynetObchodniPripadPut
+            return new RaynetObchodniPripadPut
             {
                 Name = "Objednávka " + ParovaciZnak,
                 Company = RaynetCompanyId ?? throw new Exception("Organizace nemá RaynetCompanyId"),
@@ -60,8 +58,6 @@ namespace Evsalix.RaynetKonektor.Models.Objednavka
                 BusinessCaseType = RaynetBusinessCaseTypeId,
                 Category = RaynetBusinessCaseCategoryId
             };
-
-            return obchodniPripadPut;
         }
 
     }

@@ -14,7 +14,7 @@ namespace Evsalix.RaynetKonektor.Models.Objednavka
 
         public RaynetPolozkaObjednavkyPut ToRaynet()
         {
-            RaynetPolozkaObjednavkyPut objednavkyPut = new RaynetPolozkaObjednavkyPut()
+            return new RaynetPolozkaObjednavkyPut()
             {
                 Product = RaynetProductId,
                 Count = Mnozstvi,
@@ -22,8 +22,6 @@ namespace Evsalix.RaynetKonektor.Models.Objednavka
                 TaxRate = SazbaDPH,
                 Unit = MJ,
             };
-
-            return objednavkyPut;
         }
     }
 }

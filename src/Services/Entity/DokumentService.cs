@@ -34,9 +34,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
             byte[] data = await _httpVolani.ApiStahniSouborKlasikAsync(_popis, metaInfo, ct);
 
             //Uložení do db
-            int iDokId = await _sql.UlozDokumentDoDBAsync(metaInfo.FileName, metaInfo.FileName, metaInfo.FileSize, data, identVazby, idTab, attachmentId, ct);
-
-            return iDokId;
+            return await _sql.UlozDokumentDoDBAsync(metaInfo.FileName, metaInfo.FileName, metaInfo.FileSize, data, identVazby, idTab, attachmentId, ct);
         }
 
         /// <summary>
@@ -46,8 +44,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
                                                      byte[] dataDokument, int identVazby, int idTab,
                                                      int raynetAttachmentId, CancellationToken ct)
         {
-            int iDok = await _sql.UlozDokumentDoDBAsync(popis, jmenoACesta, velikostSouboru, dataDokument, identVazby, idTab, raynetAttachmentId, ct);
-            return iDok;
+            return await _sql.UlozDokumentDoDBAsync(popis, jmenoACesta, velikostSouboru, dataDokument, identVazby, idTab, raynetAttachmentId, ct);
         }
     }
 }

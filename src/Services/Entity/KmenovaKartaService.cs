@@ -260,7 +260,7 @@ public class KmenovaKartaService
         fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/png");
         content.Add(fileContent, "file", "logo.png");
 
-        await _httpVolani.ApiOdelsliLogoAsync(_popis, Models.Raynet.ApiEntitaRaynet.product, productId, content, ct);
+        await _httpVolani.ApiOdesliLogoAsync(_popis, Models.Raynet.ApiEntitaRaynet.product, productId, content, ct);
     }
 
     private async Task OdesliDokumentAsync(DokumentBase dokument, int kmenovaKartaRayId, int idKmenovaKarta, CancellationToken ct)

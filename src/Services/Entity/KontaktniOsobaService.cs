@@ -90,7 +90,7 @@ public class KontaktniOsobaService
                             int personId = kontaktniOsoba.RaynetPersonId!.Value;
                             await _httpVolani.ApiUpravAsync(_popis, _apiEntitaRaynet, personId, content, ct);
 
-                            // stávající vztahy (i s jejich ID) zná jen Raynet, SQL je nevrací (RaynetAttachmentIds_s se nenačítá)
+                            // stávající vztahy (i s jejich ID) zná jen Raynet, SQL je nevrací
                             var osobaRay = await _httpVolani.ApiStahniByRayIdAsync<RaynetKontaktniOsobaDetail>(_popis, _apiEntitaRaynet, personId, ct);
                             await SynchronizujVztahyAsync(personId, kontaktniOsoba, osobaRay.Relationships ?? new List<RaynetRelationshipDetail>(), ct);
                             break;

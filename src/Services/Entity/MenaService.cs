@@ -53,20 +53,17 @@ public class MenaService
 
     public async Task<List<RaynetCurrency>> NactiMenyRaynetAsync(CancellationToken ct)
     {
-        List<RaynetCurrency> currencies = await _httpVolani.ApiStahniAsync<RaynetCurrency>(_popis, ApiEntitaRaynet.currency, new List<KeyValuePair<string, string>>(), ct);
-        return currencies;
+        return await _httpVolani.ApiStahniAsync<RaynetCurrency>(_popis, ApiEntitaRaynet.currency, new List<KeyValuePair<string, string>>(), ct);
     }
 
     public async Task<List<MenaBase>> NactiMenyAsync(CancellationToken ct)
     {
-        List<MenaBase> currencies = await _sql.NactiMenyAsync(ct);
-        return currencies;
+        return await _sql.NactiMenyAsync(ct);
     }
 
     public async Task<string?> NactiHlavniMenuAsync(CancellationToken ct)
     {
-        string? menaId = await _sql.NactiHlavniMenuAsync(ct);
-        return menaId;
+        return await _sql.NactiHlavniMenuAsync(ct);
     }
 
     public async Task UpdateRaynetIdAsync(int currencyId, string mena, CancellationToken ct)

@@ -54,7 +54,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
             {
                 KonfiguracePluginu konfiguracePluginu = await _sql.NactiKonfiguraciPluginu(ct);
 
-                InfoPrubehBehu infoBehu = new InfoPrubehBehu(Staticke.PomFunk.OznaceniWebhook(), (int)konfiguracePluginu.Objednavky.SynchronizovanyPrehled == 0 ? Entita.Objednavka_DosleObj : Entita.Objednavka_ExpPrikazy, SmerSynchronizace.Raynet_Helios);
+                InfoPrubehBehu infoBehu = new InfoPrubehBehu(Staticke.PomFunk.OznaceniWebhook(), konfiguracePluginu.Objednavky.SynchronizovanyPrehled == Objednavky_SynchronizovanyPrehled.DosleObjednavky ? Entita.Objednavka_DosleObj : Entita.Objednavka_ExpPrikazy, SmerSynchronizace.Raynet_Helios);
                 infoBehu.Id = await _sql.InsertSynchronizaceBehyAsync(infoBehu, ct);
                 using var scopeBehu = _logger.BeginScope("Běh {IdSynchronizaceBehy} ({Oznaceni}, webhook {WebhookTyp}, RaynetId: {RaynetId})",
                         infoBehu.Id, infoBehu.Oznaceni, webhookEvent.Type, webhookEvent.Data.EntityId);
@@ -184,7 +184,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
             {
                 try
                 {
-                    int idItemPoznamka = await _sql.ZalozPoznamkuAsync(item, idAktivity, mena, ct);
+                    await _sql.ZalozPoznamkuAsync(item, idAktivity, mena, ct);
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex)
@@ -233,9 +233,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
 
         private async Task<int> ZalozObchodniPripadAsync(RaynetObchodniPripadPut businessCase, CancellationToken ct)
         {
-            string Popis = "Objednávky - Obchodní případ";
-            int idObchodniPripad = await _httpVolani.ApiZalozAsync(Popis, ApiEntitaRaynet.businessCase, JsonContent.Create(businessCase), ct);
-            return idObchodniPripad;
+            return await _httpVolani.ApiZalozAsync("Objednávky - Obchodní případ", ApiEntitaRaynet.businessCase, JsonContent.Create(businessCase), ct);
         }
 
         public async Task OdesliDoRaynetu(bool jeServis, string oznaceni, CancellationToken ct)
@@ -243,7 +241,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
             _logger.LogDebug("{Popis} - Začínám odeslání do Raynetu", _popis);
             KonfiguracePluginu konfiguracePluginu = await _sql.NactiKonfiguraciPluginu(ct);
 
-            InfoPrubehBehu infoBehu = new InfoPrubehBehu(oznaceni, (int)konfiguracePluginu.Objednavky.SynchronizovanyPrehled == 0 ? Entita.Objednavka_DosleObj : Entita.Objednavka_ExpPrikazy, SmerSynchronizace.Helios_Raynet);
+            InfoPrubehBehu infoBehu = new InfoPrubehBehu(oznaceni, konfiguracePluginu.Objednavky.SynchronizovanyPrehled == Objednavky_SynchronizovanyPrehled.DosleObjednavky ? Entita.Objednavka_DosleObj : Entita.Objednavka_ExpPrikazy, SmerSynchronizace.Helios_Raynet);
             infoBehu.Id = await _sql.InsertSynchronizaceBehyAsync(infoBehu, ct);
             using var scopeBehu = _logger.BeginScope("Běh {IdSynchronizaceBehy} ({Oznaceni}, servis: {JeServis})",
                     infoBehu.Id, infoBehu.Oznaceni, jeServis);
@@ -268,11 +266,11 @@ namespace Evsalix.RaynetKonektor.Services.Entity
                         _logger.LogDebug("Insert ID: {Id}", objednavka.Id);
 
                         //Načtu seznam z RAY meny, kdyby z toho něco bylo nenalezeno
-                        List<RaynetCurrency> lMenyRayner = new List<RaynetCurrency>();
-                        int idMeny = await _menaService.ZjistiRaynetIdMenyAsync(objednavka.Mena, lMeny, lMenyRayner, ct);
+                        List<RaynetCurrency> lMenyRaynet = new List<RaynetCurrency>();
+                        int idMeny = await _menaService.ZjistiRaynetIdMenyAsync(objednavka.Mena, lMeny, lMenyRaynet, ct);
 
                         //Založení obchodního případu a objednávky
-                        int idObchodniPripadRaynet = await ZalozObchodniPripadAsync(objednavka.ToBusinesCase((int)idMeny), ct);
+                        int idObchodniPripadRaynet = await ZalozObchodniPripadAsync(objednavka.ToBusinessCase(idMeny), ct);
                         var objednavkaHttp = JsonContent.Create(objednavka.ToRaynet(idObchodniPripadRaynet, _mapovaniService));
                         int salesOrderId = await _httpVolani.ApiZalozSPolozkamaAsync(_popis, ApiEntitaRaynet.salesOrder, objednavkaHttp, ct);
                         await UpdateRaynetIdAsync(konfiguracePluginu, salesOrderId, objednavka.Id, ct);
@@ -310,7 +308,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
         private async Task<List<ObjednavkaBase>> VytvorKOdeslaniAsync(KonfiguracePluginu konfiguracePluginu, CancellationToken ct)
         {
             List<ObjednavkaBase> objednavky = new List<ObjednavkaBase>();
-            if ((int)konfiguracePluginu.Objednavky.SynchronizovanyPrehled == 0) //Došlé objednávky
+            if (konfiguracePluginu.Objednavky.SynchronizovanyPrehled == Objednavky_SynchronizovanyPrehled.DosleObjednavky) //Došlé objednávky
             {
                 await _mapovaniService.ZiskejMapovani(Entita.Objednavka_DosleObj, ct);
                 objednavky = await _sql.NactiHlavicky_DoslaObjednavkaAsync(ct);
@@ -336,7 +334,7 @@ namespace Evsalix.RaynetKonektor.Services.Entity
 
         private async Task UpdateRaynetIdAsync(KonfiguracePluginu konfiguracePluginu, int salesOrderId, int idObjednavka, CancellationToken ct)
         {
-            if ((int)konfiguracePluginu.Objednavky.SynchronizovanyPrehled == 0) //Došlé objednávky
+            if (konfiguracePluginu.Objednavky.SynchronizovanyPrehled == Objednavky_SynchronizovanyPrehled.DosleObjednavky) //Došlé objednávky
             {
                 await _sql.UpdateRaynetId_DoslaObjednavkaAsync(salesOrderId, idObjednavka, ct);
             }

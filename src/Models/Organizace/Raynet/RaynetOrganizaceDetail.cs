@@ -46,7 +46,7 @@ namespace Evsalix.RaynetKonektor.Models.Organizace.Raynet
 
         public OrganizaceBase ToHelios(MapovaniUzivAtributuService mapovaniService)
         {
-            OrganizaceBase organizace = new OrganizaceBase()
+            return new OrganizaceBase()
             {
                 RaynetCompanyId = Id,
                 Nazev = Name,
@@ -64,8 +64,6 @@ namespace Evsalix.RaynetKonektor.Models.Organizace.Raynet
                 PravniForma = Person ? 1 : 0,
                 RaynetRole = Role == null ? 0 : Role == "A_SUBSCRIBER" ? 0 : Role == "B_PARTNER" ? 1 : Role == "C_SUPPLIER" ? 2 : 3
             };
-
-            return organizace;
         }
 
     }
