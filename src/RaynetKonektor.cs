@@ -133,10 +133,10 @@ namespace Evsalix.RaynetKonektor
         /// <returns>True, pokud aplikace nasloucha na HTTPS.</returns>
         private static bool NaslouchaNaHttps(IConfiguration configuration)
         {
-            var priUrls = configuration["urls"];
-            if (!string.IsNullOrWhiteSpace(priUrls))
+            var urls = configuration["urls"];
+            if (!string.IsNullOrWhiteSpace(urls))
             {
-                var adresy = priUrls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var adresy = urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 if (adresy.Any(u => u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;
@@ -285,15 +285,15 @@ namespace Evsalix.RaynetKonektor.Staticke
 
             ProcessNode(dokument.DocumentNode);
 
-            var nedekodovano = WebUtility.HtmlDecode(sb.ToString());
+            var dekodovano = WebUtility.HtmlDecode(sb.ToString());
 
-            var radky = nedekodovano
+            var radky = dekodovano
                 .Replace("\r\n", "\n")
                 .Split('\n')
                 .Select(r => r.TrimEnd())
                 .ToList();
 
-            var vyslednyeRadky = new List<string>();
+            var vysledneRadky = new List<string>();
             var pocetPrazdnych = 0;
             foreach (var radek in radky)
             {
@@ -302,16 +302,16 @@ namespace Evsalix.RaynetKonektor.Staticke
                     pocetPrazdnych++;
                     if (pocetPrazdnych <= 2)
                     {
-                        vyslednyeRadky.Add(string.Empty);
+                        vysledneRadky.Add(string.Empty);
                     }
                     continue;
                 }
 
                 pocetPrazdnych = 0;
-                vyslednyeRadky.Add(radek.TrimStart());
+                vysledneRadky.Add(radek.TrimStart());
             }
 
-            return string.Join(Environment.NewLine, vyslednyeRadky).Trim();
+            return string.Join(Environment.NewLine, vysledneRadky).Trim();
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace Evsalix.RaynetKonektor.Middleware
                     return;
                 }
 
-                if (!PomFunk.StejneKlice((string)requestToken!, settings.Service.Identifikace))
+                if (!PomFunk.StejneKlice(requestToken, settings.Service.Identifikace))
                 {
                     _logger.LogWarning("Servisní API - odmítnuto, neplatná servisní identifikace. {Metoda} {Cesta}, IP: {RemoteIp}",
                         metoda, cesta, remoteIpText);
@@ -103,7 +103,7 @@ namespace Evsalix.RaynetKonektor.Middleware
                     return;
                 }
 
-                if (!PomFunk.StejneKlice((string)requestToken!, settings.Webhook.SecretToken))
+                if (!PomFunk.StejneKlice(requestToken, settings.Webhook.SecretToken))
                 {
                     _logger.LogWarning("Webhook - odmítnuto, neplatný token. {Metoda} {Cesta}, IP: {RemoteIp}",
                         metoda, cesta, remoteIpText);

@@ -29,11 +29,11 @@ namespace Evsalix.RaynetKonektor.API.Controllers
         private readonly CenikService _cenikyService;
         private readonly ObjednavkaService _objednavkyService;
         private readonly SqlBaseService _sql;
-        private readonly HttpVolaniBaseService _apiService;
+        private readonly HttpVolaniBaseService _httpVolani;
 
         public SimulaceTestController(KmenovaKartaService kmenoveKartyService, OrganizaceService organizaceService,
             KontaktniOsobaService kontaktniOsobyService, CenikService cenikyService, ObjednavkaService objednavkyService,
-            SqlBaseService sql, HttpVolaniBaseService apiService)
+            SqlBaseService sql, HttpVolaniBaseService httpVolani)
         {
             _kmenoveKartyService = kmenoveKartyService;
             _organizaceService = organizaceService;
@@ -41,7 +41,7 @@ namespace Evsalix.RaynetKonektor.API.Controllers
             _cenikyService = cenikyService;
             _objednavkyService = objednavkyService;
             _sql = sql;
-            _apiService = apiService;
+            _httpVolani = httpVolani;
         }
 
         [HttpGet]
@@ -118,37 +118,37 @@ namespace Evsalix.RaynetKonektor.API.Controllers
         [HttpGet]
         public async Task TestdbGET()
         {
-            var konfigurace = await _sql.NactiKonfiguraciPluginu(default);
+            await _sql.NactiKonfiguraciPluginu(default);
         }
 
         [HttpPost]
         public async Task TestdbPOST()
         {
-            var konfigurace = await _sql.NactiKonfiguraciPluginu(default);
+            await _sql.NactiKonfiguraciPluginu(default);
         }
 
         [HttpGet]
         public async Task TestRaynetuGET()
         {
-            await _apiService.ApiStahniAsync<UzivateleRay>("Uživatelé", ApiEntitaRaynet.userAccount, new(), default);
+            await _httpVolani.ApiStahniAsync<UzivateleRay>("Uživatelé", ApiEntitaRaynet.userAccount, new(), default);
         }
 
         [HttpPost]
         public async Task TestRaynetuPOST()
         {
-            await _apiService.ApiStahniAsync<UzivateleRay>("Uživatelé", ApiEntitaRaynet.userAccount, new(), default);
+            await _httpVolani.ApiStahniAsync<UzivateleRay>("Uživatelé", ApiEntitaRaynet.userAccount, new(), default);
         }
 
         [HttpGet]
         public async Task Test_GetPriceLists_GET()
         {
-            await _apiService.ApiStahniAsync<object>("Ceníky", ApiEntitaRaynet.priceList, new(), default);
+            await _httpVolani.ApiStahniAsync<object>("Ceníky", ApiEntitaRaynet.priceList, new(), default);
         }
 
         [HttpPost]
         public async Task Test_GetPriceLists_POST()
         {
-            await _apiService.ApiStahniAsync<object>("Ceníky", ApiEntitaRaynet.priceList, new(), default);
+            await _httpVolani.ApiStahniAsync<object>("Ceníky", ApiEntitaRaynet.priceList, new(), default);
         }
     }
 }

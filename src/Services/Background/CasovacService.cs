@@ -220,10 +220,10 @@ namespace Evsalix.RaynetKonektor.Services.Background
 
         private static DateTime UpravaMinutProModulo()
         {
-            var tedBezSec = DateTime.Now;
+            var ted = DateTime.Now;
 
             int minutAZmena;
-            var m = tedBezSec.Minute;
+            var m = ted.Minute;
             if (m <= 7)
                 minutAZmena = 0;
             else if (m <= 22)
@@ -235,8 +235,8 @@ namespace Evsalix.RaynetKonektor.Services.Background
             else
                 minutAZmena = 0; // převáděno na další hodinu
 
-            var rozpadCasuAZmenaKjStandardizaci = new DateTime(tedBezSec.Year, tedBezSec.Month, tedBezSec.Day, tedBezSec.Hour, minutAZmena, 0);
-            rozpadCasuAZmenaKjStandardizaci = tedBezSec.Minute > 52 ? rozpadCasuAZmenaKjStandardizaci.AddHours(1) : rozpadCasuAZmenaKjStandardizaci;
+            var rozpadCasuAZmenaKjStandardizaci = new DateTime(ted.Year, ted.Month, ted.Day, ted.Hour, minutAZmena, 0);
+            rozpadCasuAZmenaKjStandardizaci = ted.Minute > 52 ? rozpadCasuAZmenaKjStandardizaci.AddHours(1) : rozpadCasuAZmenaKjStandardizaci;
 
             return rozpadCasuAZmenaKjStandardizaci;
         }
@@ -314,13 +314,13 @@ namespace Evsalix.RaynetKonektor.Services.Background
 
             var historieLogu = Path.Combine(cestaAlogSlozkyWinSw, "HistorieLogu");
 
-            var now = DateTime.Today.AddDays(-_globalSettings.DobaUchovaniLoguDny);
+            var smazatStarsiNez = DateTime.Today.AddDays(-_globalSettings.DobaUchovaniLoguDny);
             if (Path.Exists(cestaAlogSlozkyWinSw) && Path.Exists(historieLogu))
             {
                 foreach (string sDir in Directory.GetDirectories(historieLogu, "*", SearchOption.TopDirectoryOnly))
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(sDir);
-                    if (dirInfo.CreationTime < now)
+                    if (dirInfo.CreationTime < smazatStarsiNez)
                     {
                         try
                         {
