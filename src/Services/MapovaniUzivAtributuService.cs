@@ -89,7 +89,7 @@ public class MapovaniUzivAtributuService
             {
                 var prevedena_hodnota = m.MapovaniPrevodu.Where(mp => mp.ToLower().EndsWith(konec)).Select(mp => mp.Substring(0, mp.IndexOf('='))).FirstOrDefault();
 
-                return (KeyValuePair<string, object>?)new KeyValuePair<string, object>(m.SystemovyHelios, prevedena_hodnota);
+                return prevedena_hodnota == null ? null : (KeyValuePair<string, object>?)new KeyValuePair<string, object>(m.SystemovyHelios, prevedena_hodnota);
             })
             .FirstOrDefault();
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using Evsalix.RaynetKonektor.Models.Cenik;
 using Evsalix.RaynetKonektor.Models.KontaktniOsoba;
@@ -51,6 +52,23 @@ public class EntitniPrevodyTests
         Assert.Equal(("B", "123", "CZ123", 9, 1), (organizace.RaynetRating, organizace.ICO, organizace.DIC, organizace.RaynetOwnerId, organizace.PravniForma));
         detail.RowAccess = "FULL";
         Assert.Null(detail.ToHelios(BezMapovani).Stav);
+    }
+
+    [Fact]
+    public void RaynetOrganizace_ToHelios_UzivSloupecJenSHodnotouZPrevodu()
+    {
+        var mapovani = new MapovaniUzivAtributuService(null!, NullLogger<MapovaniUzivAtributuService>.Instance);
+        var pole = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(MapovaniUzivAtributuService).GetField("_mapovani", pole)!.SetValue(mapovani, new List<MapovaniUzivAtributuService.MapovaniUzivAtributu>
+        {
+            new() { SystemovyHelios = "_Obor", SystemovyRaynet = "Obor_1", MapovaniPrevodu = ["S=Strojírenství"] },
+        });
+        typeof(MapovaniUzivAtributuService).GetField("_jeNamapovano", pole)!.SetValue(mapovani, true);
+        var detail = JsonSerializer.Deserialize<RaynetOrganizaceDetail>("""{"id":44,"name":"Firma","owner":{"id":9},"customFields":{"Obor_1":"Strojírenství"}}""")!;
+
+        Assert.Equal("S", detail.ToHelios(mapovani).UzivSloupce["_Obor"]);
+        detail.CustomFields["Obor_1"] = JsonSerializer.SerializeToElement("Jiný obor");
+        Assert.Empty(detail.ToHelios(mapovani).UzivSloupce);
     }
 
     [Fact]

@@ -121,7 +121,7 @@ public class SynchronizaceTests(VychoziAplikace aplikace) : IClassFixture<Vychoz
     [Fact]
     public async Task ResetZacatychChybujicichBehu_DojdeKHangfireService()
     {
-        var odpoved = await aplikace.CreateClient().GetAsync("/api/AdminTools/ResetZacatyChybujiciBehyJob/1");
+        var odpoved = await aplikace.CreateClient().GetAsync("/api/AdminTools/ResetZacatyChybujiciBehyJob");
 
         Assert.Equal(HttpStatusCode.InternalServerError, odpoved.StatusCode);
         await aplikace.Logy.CekejNaAsync(z => z.Vyjimka is SqlException && z.Vyjimka.StackTrace!.Contains("HangfireService.ResetZacatyChybujiciBehyJob"));

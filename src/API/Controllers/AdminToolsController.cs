@@ -31,7 +31,7 @@ namespace Evsalix.RaynetKonektor.API.Controllers
         /// které trvají déle, než je konkretní hodnota <c>PocetHoduPovoleneDelkaBehu</c> v konfiguraci, protože <c>Stav</c>=2 je znakem
         /// toho, že něco <strong>selhalo</strong> a nikdy to nebylo ukončeno.
         /// </summary>
-        [HttpGet("{id}")]
+        [HttpGet]
         public void ResetZacatyChybujiciBehyJob()
         {
             _hangfireService.ResetZacatyChybujiciBehyJob();

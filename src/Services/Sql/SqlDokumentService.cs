@@ -31,6 +31,8 @@ namespace Evsalix.RaynetKonektor.Services.Sql
                 await connection.OpenAsync(ct);
 
                 var query = @"DECLARE @Id INT
+BEGIN TRY
+BEGIN TRANSACTION
 INSERT TabDokumenty
   (Popis, JmenoACesta, VseobDok, TiskArchiv, SledovatHistorii, ZobrazovatNahled, SignedDocType, TypFormulare, VelikostSouboru, Dokument)
 VALUES
@@ -53,7 +55,14 @@ SELECT @Id
 
 UPDATE TabDokumenty_EXT SET _RaynetAttachmentId = @_RaynetAttachmentId WHERE ID = @Id
 IF @@ROWCOUNT = 0
-    INSERT TabDokumenty_EXT (ID, _RaynetAttachmentId) VALUES(@Id, @_RaynetAttachmentId)                    ";
+    INSERT TabDokumenty_EXT (ID, _RaynetAttachmentId) VALUES(@Id, @_RaynetAttachmentId)
+COMMIT TRANSACTION
+END TRY
+BEGIN CATCH
+    IF @@TRANCOUNT > 0
+        ROLLBACK TRANSACTION
+    ;THROW;
+END CATCH                    ";
 
                 await using SqlCommand cmd = new SqlCommand(query, connection);
                 cmd.CommandType = CommandType.Text;
